@@ -1,0 +1,43 @@
+using System;
+using System.Xml;
+namespace Ocarina.Link
+{
+
+	/// <summary>
+	/// Reads the word width and the encoding module settings from the encoding file.
+	/// </summary>
+	public class ParserCXML
+	{
+		private XmlDocument doc1 = null;
+		public int nbrbit=8;
+		public string filescript=null;
+		public string striptadress="";
+		
+		
+		public ParserCXML()
+		{
+		}
+		
+		
+		public bool LoadConfig(string filename)
+		{
+			doc1 = new System.Xml.XmlDocument();
+			doc1.Load(filename);
+			XmlElement racine = doc1.DocumentElement;
+			if(racine.Name != "ROOTCXML")
+			{
+				new Exception("Erreur dans le fichier de configuration, <ROOTOXML ...> attendu.");
+			}
+			
+			XmlElement cpuinfo = (XmlElement)racine["CPUINFOS"];
+			// Any missing element or attribute throws here, and the caller reports it as an
+			// unexpected exception.
+			nbrbit = Convert.ToInt32(cpuinfo.Attributes["nbrbit"].Value);
+			XmlElement scpt = (XmlElement)cpuinfo["SCRIPT"];
+			striptadress=scpt.Attributes["stripadress"].Value;
+			filescript = (scpt.Attributes["nom"].Value);
+			
+			return true;
+		}
+	}
+}
