@@ -12,6 +12,10 @@ internal static class ApplicationConfiguration
     {
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        Application.SetHighDpiMode(HighDpiMode.SystemAware);
+        // net48 has no SetHighDpiMode; SetProcessDPIAware makes the process system-DPI aware on Windows.
+        if (Environment.OSVersion.Platform == PlatformID.Win32NT) SetProcessDPIAware();
     }
+
+    [System.Runtime.InteropServices.DllImport("user32.dll")]
+    static extern bool SetProcessDPIAware();
 }

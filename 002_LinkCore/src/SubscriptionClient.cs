@@ -11,7 +11,7 @@ public static class SubscriptionClient
         if (!Uri.TryCreate(Profiles.Unwrap(url), UriKind.Absolute, out var uri) || uri.Scheme != "https" || uri.UserInfo.Length > 0) throw new ProfileImportException("Для подписки нужна HTTPS-ссылка без логина и пароля в адресе.");
         // Automatic redirects are off so every hop passes the same HTTPS and no-credentials check
         // below.
-        using var handler = new HttpClientHandler { AllowAutoRedirect = false, AutomaticDecompression = DecompressionMethods.All, UseProxy = false };
+        using var handler = new HttpClientHandler { AllowAutoRedirect = false, AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate, UseProxy = false };
         using var client = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(30) };
         client.DefaultRequestHeaders.UserAgent.ParseAdd("Link-Windows/0.2.0");
         // Allows five requests in total. A redirect on the fifth request ends the loop with the
@@ -32,13 +32,13 @@ public static class SubscriptionClient
             if (!response.IsSuccessStatusCode) throw new ProfileImportException($"Сервер подписки ответил HTTP {(int)response.StatusCode}. Проверьте, что ссылка действующая.");
             // Content-Length may be missing or wrong, so the read loop enforces the cap again.
             if (response.Content.Headers.ContentLength is > 4 * 1024 * 1024) throw new ProfileImportException("Подписка больше 4 МБ.");
-            await using var stream = await response.Content.ReadAsStreamAsync(cancel);
+            using var stream = await response.Content.ReadAsStreamAsync();
             using var data = new MemoryStream();
             var buffer = new byte[8192];
-            for (int read; (read = await stream.ReadAsync(buffer, cancel)) > 0;)
+            for (int read; (read = await stream.ReadAsync(buffer, 0, buffer.Length, cancel)) > 0;)
             {
                 if (data.Length + read > 4 * 1024 * 1024) throw new ProfileImportException("Подписка больше 4 МБ.");
-                await data.WriteAsync(buffer.AsMemory(0, read), cancel);
+                await data.WriteAsync(buffer, 0, read, cancel);
             }
             // Strict decoding throws on invalid UTF-8 instead of substituting characters.
             return new UTF8Encoding(false, true).GetString(data.ToArray());

@@ -8,9 +8,10 @@ using Link.Core.Reports;
 
 namespace Link.Core.Analysis;
 
-public enum FindingSeverity { Info, Warning, Critical }
+/// <summary>Gravest first: callers sort ascending to put the gravest findings on top.</summary>
+public enum FindingSeverity { Critical, Warning, Info }
 
-public enum AnalysisVerdict { Healthy, Degraded, Failure }
+public enum AnalysisVerdict { Healthy, Issues, Failed, NoData }
 
 /// <summary>
 /// One thing the app noticed while it had the session in hand, identified by a code, a severity and a title,
@@ -62,6 +63,7 @@ public sealed record SessionAnalysis(int AnalyzerVersion,
         WriteIndented = true,
         DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
         Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
+        PropertyNamingPolicy = JsonNamingPolicy.CamelCase, // subject's members are read back as deviceModel, cpu, …
     };
 
     public void Write(string bundleDirectory)

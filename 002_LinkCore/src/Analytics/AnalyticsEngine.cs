@@ -377,7 +377,7 @@ public sealed class AnalyticsEngine : IDisposable
                 var (outcome, detail) = await _o.Client.SendAsync(endpoint, key, _o.DistinctId(), batch, _o.Clock(), stop).ConfigureAwait(false);
                 var sent = batch.Select(e => e.Uuid).ToList();
 
-                if (outcome == SendOutcome.Delivered)
+                if (outcome == SendOutcome.Ok)
                 {
                     _o.Queue.Remove(sent);
                     _failures = 0;

@@ -40,11 +40,11 @@ public sealed class RegionResolver : IDisposable {
             if (string.IsNullOrWhiteSpace(country)) return null;
             return country.Equals("CN", StringComparison.OrdinalIgnoreCase)
                 || country.Equals("China", StringComparison.OrdinalIgnoreCase)
-                    ? AnalyticsRegion.Domestic : AnalyticsRegion.International;
+                    ? AnalyticsRegion.Domestic : AnalyticsRegion.Overseas;
         }
     }
 
-    public const string PlaceUrl = "https://static.place-service.example/place";
+    public static string PlaceUrl => Environment.GetEnvironmentVariable("LIQUID_PLACE_URL") ?? "https://static.place-service.example/place"; // LIQUID_PLACE_URL: a local stand-in
     public const string PlacePath = "/place";
     public static readonly TimeSpan Timeout = TimeSpan.FromSeconds(5);
     private readonly (string KeyId, string Secret)? _keys;

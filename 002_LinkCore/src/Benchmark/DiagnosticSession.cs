@@ -59,8 +59,7 @@ public sealed class DiagnosticSession
         _monitor = new DeviceMonitor(
             host,
             () => _app,
-            isBenchmark: null,
-            exitOf: pid => { PumpLog(); return Record.XrClients.ExitOf(pid); });
+            serviceExit: pid => { PumpLog(); return Record.XrClients.ExitOf(pid); });
 
         // Crash flags are set from monitor events and consumed by the run loops after each tick;
         // they stay set until RecoverAsync or the auto-switch loop clears them.
@@ -205,7 +204,7 @@ public sealed class DiagnosticSession
 
         _monitor.Raise(app.IsBenchmark ? "benchmark" : "app", "app.launched",
             L.F("session.event.appLaunched", app.Name, process.Id),
-            data: DeviceMonitor.Data(("app", app.Name), ("pid", process.Id), ("switch", isSwitch)));
+            isProblem: false, data: DeviceMonitor.Data(("app", app.Name), ("pid", process.Id), ("switch", isSwitch)));
         // The first-frame watch starts at launch; a later client-connect event only renames it and
         // does not restart the clock.
         _firstFrameWatch = (DateTime.UtcNow, app.Name, false);
@@ -455,7 +454,7 @@ public sealed class DiagnosticSession
                 int count = runtime ? ++Record.RuntimeRestarts : ++Record.AppRestarts;
                 _monitor.Raise(crashed.IsBenchmark ? "benchmark" : "app", "app.restarted",
                     L.F(runtime ? "session.event.appRestartedRuntime" : "session.event.appRestarted", crashed.Name, count),
-                    data: DeviceMonitor.Data(("app", crashed.Name), ("reason", runtime ? "runtime" : "app"), ("count", count)));
+                    isProblem: false, data: DeviceMonitor.Data(("app", crashed.Name), ("reason", runtime ? "runtime" : "app"), ("count", count)));
                 _appCrashed = _runtimeCrashed = false;
                 _lastRestartAt = _clock.Elapsed;
             }
@@ -470,7 +469,7 @@ public sealed class DiagnosticSession
             if (error is null) { failures = 0; continue; }
 
             _monitor.Raise(next2.IsBenchmark ? "benchmark" : "app", "app.launchFailed",
-                L.F("session.event.appLaunchFailed", next2.Name, error), warning: true,
+                L.F("session.event.appLaunchFailed", next2.Name, error), isProblem: true,
                 data: DeviceMonitor.Data(("app", next2.Name)));
             // Only consecutive launch failures count; a successful launch resets failures to zero.
             if (++failures >= 3) break;
@@ -544,7 +543,7 @@ public sealed class DiagnosticSession
             await CloseCurrentAsync(AppExitExpectation.Restart, ct).ConfigureAwait(false);
         _monitor.Raise(app.IsBenchmark ? "benchmark" : "app", "app.restarted",
             L.F(runtime ? "session.event.appRestartedRuntime" : "session.event.appRestarted", app.Name, count),
-            data: DeviceMonitor.Data(("app", app.Name), ("reason", runtime ? "runtime" : "app"), ("count", count)));
+            isProblem: false, data: DeviceMonitor.Data(("app", app.Name), ("reason", runtime ? "runtime" : "app"), ("count", count)));
 
         // Up to three launch attempts, 3 s apart; crash flags are cleared before each so a failed
         // launch attempt does not look like a fresh crash.
@@ -555,7 +554,7 @@ public sealed class DiagnosticSession
             if (error is null) break;
 
             _monitor.Raise(app.IsBenchmark ? "benchmark" : "app", "app.launchFailed",
-                L.F("session.event.appLaunchFailed", app.Name, error), warning: true,
+                L.F("session.event.appLaunchFailed", app.Name, error), isProblem: true,
                 data: DeviceMonitor.Data(("app", app.Name)));
             if (attempt >= 3) return Fail("restart", L.F("session.fail.restartFailed", app.Name, attempt));
 
@@ -688,7 +687,7 @@ public sealed class DiagnosticSession
                 var seconds = elapsed.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture);
                 _monitor.Raise("app", "app.firstFrame",
                     L.F(connect ? "session.event.appFirstFrameConnected" : "session.event.appFirstFrame", name, seconds),
-                    data: DeviceMonitor.Data(("app", name), ("seconds", elapsed), ("from", connect ? "connect" : "launch")));
+                    isProblem: false, data: DeviceMonitor.Data(("app", name), ("seconds", elapsed), ("from", connect ? "connect" : "launch")));
                 _firstFrameWatch = null;
                 return;
             }
@@ -702,7 +701,7 @@ public sealed class DiagnosticSession
             if (blocks.Count > 0)
                 _monitor.Raise("app", "app.noFrame",
                     L.F(connect ? "session.event.appNoFrameConnected" : "session.event.appNoFrame", name, seconds),
-                    warning: true,
+                    isProblem: true,
                     data: DeviceMonitor.Data(("app", name), ("seconds", seconds), ("from", connect ? "connect" : "launch")));
             _firstFrameWatch = null;
         }
@@ -757,7 +756,7 @@ public sealed class DiagnosticSession
         Record.FailedStep = step;
         Record.FailureMessage = message;
         Record.Log("fail", $"{step}: {message}");
-        _monitor.Raise("session", "session.failed", message, warning: true, data: DeviceMonitor.Data(("step", step)));
+        _monitor.Raise("session", "session.failed", message, isProblem: true, data: DeviceMonitor.Data(("step", step)));
         _monitor.Poll();
         // The expectation is set before the kill so the forced exit is not raised as a further
         // crash event.
@@ -852,7 +851,7 @@ public sealed class DiagnosticSession
             Record.RenderLog.Blocks.Count,
             _monitor.Last,
             Record.Events.ToList(),
-            Record.XrClients.Connected.Select(c => c.AppName ?? L.T("session.monitor.unknownApp")).ToList(),
+            Record.XrClients.Connected.Select(c => c.Name ?? L.T("session.monitor.unknownApp")).ToList(),
             Record.RenderLog.LiveAppFps(DateTime.UtcNow, LiveFpsMaxAge));
         _last = report;
         ProgressChanged?.Invoke(report);

@@ -42,7 +42,7 @@ public sealed class LiveMonitor
         Record = new SessionRecord { SessionId = DateTime.Now.ToString("yyyyMMdd-HHmmss"), Plan = new TestPlan { Kind = TestPlanKind.Monitor, ProgramId = "", ProgramName = "" }, Runtime = runtime };
         // The exit lookup pumps the log first, so client exits written since the last tick are
         // known before the answer.
-        _monitor = new DeviceMonitor(host, () => null, getExit: pid => { Pump(); return Record.XrClients.ExitOf(pid); });
+        _monitor = new DeviceMonitor(host, () => null, serviceExit: pid => { Pump(); return Record.XrClients.ExitOf(pid); });
         _monitor.EventRaised += e => { Record.Events.Add(e); Record.Log("event", e.Message); };
         Record.XrClients.Changed += e =>
         {
@@ -94,7 +94,7 @@ public sealed class LiveMonitor
         {
             var blocks = Record.RenderLog.Blocks;
             return new(Record.StartedUtc, blocks.ToList(), SessionReport.ComputeKpis(blocks, Record.Events),
-                blocks.Count, Record.Events.ToList(), Record.XrClients.Connected.Select(c => c.appName ?? "?").ToList(), _monitor.Last,
+                blocks.Count, Record.Events.ToList(), Record.XrClients.Connected.Select(c => c.Name ?? "?").ToList(), _monitor.Last,
                 Record.RenderLog.RenderLogEnabled);
         }
     }
@@ -121,7 +121,7 @@ public sealed class LiveMonitor
     public BundleResult Save(RuntimeSnapshot runtime)
     {
         Stop();
-        lock (_gate) return new BundleBuilder(_host, _settings).Build(Record, runtime, null, _tail);
+        lock (_gate) return new BundleBuilder(_host, _settings).Build(Record, runtime, null, _tail, userNote: "");
     }
     public void Discard()
     {
@@ -168,7 +168,7 @@ public sealed class LiveMonitor
                 // StartSeconds is relative to the session start, converted to Unix milliseconds
                 // like the other events.
                 var atMs = new DateTimeOffset(Record.StartedUtc.AddSeconds(f.StartSeconds)).ToUnixTimeMilliseconds();
-                Record.Events.Add(new SessionEvent(atMs, kind: "flag", message: f.Text, fact: true, code: "perf.flag", data: DeviceMonitor.Data(
+                Record.Events.Add(new SessionEvent(atMs, Kind: "flag", Message: f.Text, IsProblem: true, Code: "perf.flag", Data: DeviceMonitor.Data(
                     ("metric", f.Kind.ToString().ToLowerInvariant()), ("worst", Math.Round(f.Worst, 1)), ("threshold", Math.Round(f.Threshold, 1)), ("seconds", Math.Round(f.Seconds)))));
             }
         }

@@ -108,7 +108,7 @@ public sealed class BundleBuilder
         // Events are sorted by time here, so the file is ordered even if events were recorded out
         // of order. These lines are not scrubbed, unlike the timeline.
         File.WriteAllLines(Path.Combine(sessionDir, "events.jsonl"),
-            record.Events.OrderBy(e => e.EpochMs).Select(e => JsonSerializer.Serialize(new { epochMs = e.EpochMs, kind = e.Kind, code = e.Code, isProblem = e.IsProblem, data = e.Data, message = e.Message }, s_jsonLine)),
+            record.Events.OrderBy(e => e.EpochMs).Select(e => JsonSerializer.Serialize(new { t = e.EpochMs, kind = e.Kind, code = e.Code, problem = e.IsProblem, data = e.Data, text = e.Message }, s_jsonLine)),
             new UTF8Encoding(false));
 
         // Only the part of the service log from the session's start offset is read, then scrubbed
@@ -171,7 +171,7 @@ public sealed class BundleBuilder
                 switchMode = record.Plan.HasSwitchMode ? record.Plan.SwitchMode.ToString().ToLowerInvariant() : null,
                 switchIntervalSeconds = record.Plan.AutoSwitch ? record.Plan.SwitchIntervalSeconds : (int?)null,
                 switchApps = record.Plan.AutoSwitch ? record.Plan.SwitchApps : null,
-                appSwitches = record.Plan.AutoSwitch ? record.AppSwitches : (int?)null,
+                switches = record.Plan.AutoSwitch ? record.AppSwitches : (int?)null,
                 restartAppOnCrash = record.Plan.CanRestartOnCrash ? record.Plan.RestartAppOnCrash : (bool?)null,
                 restartRuntimeOnCrash = record.Plan.CanRestartOnCrash ? record.Plan.RestartRuntimeOnCrash : (bool?)null,
                 appRestarts = record.AppRestarts > 0 ? record.AppRestarts : (int?)null,
@@ -180,7 +180,7 @@ public sealed class BundleBuilder
             events = new
             {
                 count = record.Events.Count,
-                unreadProblems = record.ProblemCount,
+                problems = record.ProblemCount,
                 glassesUnplugged = record.Events.Count(e => e.Code == "glasses.usb.unplugged"),
                 displayLost = record.Events.Count(e => e.Code == "glasses.display.lost"),
                 serviceExited = record.Events.Count(e => e.Code == "service.exited"),
@@ -191,21 +191,21 @@ public sealed class BundleBuilder
             },
             finalMonitor = record.FinalMonitor is null ? null : new { glassesUsbPresent = record.FinalMonitor.GlassesUsbPresent, glassesDisplayPresent = record.FinalMonitor.GlassesDisplayPresent, displayMode = record.FinalMonitor.DisplayMode, servicePid = record.FinalMonitor.ServicePid },
             checks = checks?.Select(kv => new { id = kv.Key, status = kv.Value.Status.ToString().ToLowerInvariant(), summary = kv.Value.Summary }),
-            runtime = new { path = record.Runtime.Version, servicePid = record.ServicePid, active = record.Runtime.IsActive },
+            runtime = new { version = record.Runtime.Version, servicePid = record.ServicePid, active = record.Runtime.IsActive },
             glasses = glasses is null ? null : new
             {
-                name = GlassesCatalog.Lookup(glasses.Pid)?.Name,
-                productId = glasses.Pid.ToString("X4"),
+                model = GlassesCatalog.Lookup(glasses.Pid)?.Name,
+                pid = glasses.Pid.ToString("X4"),
                 firmware = FirmwareOf(glasses.Pid),
                 driver = glasses.Driver,
                 displayMode = glassesDisplay is null ? null : (glassesDisplay.Width == 3840 ? "3D" : "2D"),
-                refreshHz = glassesDisplay?.RefreshHz,
+                displayHz = glassesDisplay?.RefreshHz,
             },
-            renderLog = new { captured = blocks.Count > 0, blocks = blocks.Count, firstBlockUtc = record.RenderLog.FirstBlockUtc, enabledThisSession = record.RenderLog.RenderLogEnabled },
-            session = blocks.Count == 0 ? null : new
+            renderlog = new { captured = blocks.Count > 0, blocks = blocks.Count, firstBlockUtc = record.RenderLog.FirstBlockUtc, enabledThisSession = record.RenderLog.RenderLogEnabled },
+            headline = blocks.Count == 0 ? null : new
             {
                 renderLogSeconds = kpis.RenderLogSeconds,
-                fpsAvg = kpis.AppFpsAvg,
+                appFpsAvg = kpis.AppFpsAvg,
                 fpsLow5 = kpis.AppFpsLow5,
                 warpInTimePct = kpis.WarpOnTimePct,
                 drops = kpis.DropTotal,
@@ -222,7 +222,7 @@ public sealed class BundleBuilder
         SessionAnalysis? analysis = null;
         // Analysis reads the files already written above, so it must run after summary.json and
         // before zipping. A failure leaves analysis null and the bundle is still built.
-        try { analysis = SessionAnalyzer.Analyze(SessionReport.Load(sessionDir)); analysis.Write(sessionDir); } catch { }
+        try { analysis = SessionAnalyzer.Analyze(SessionReport.Load(sessionDir, imported: false)); analysis.Write(sessionDir); } catch { }
 
         // The zip sits beside the session folder, not inside it, so the folder is never packed
         // into itself. An older zip for the same session id is removed first because
@@ -329,16 +329,16 @@ public sealed class BundleBuilder
         var displays = host.GetDisplays();
         WriteJson(path, new
         {
-            computerModel = info.ComputerModel,
-            computerFamily = info.ComputerFamily,
-            osVersion = info.OsVersion,
+            model = info.ComputerModel,
+            family = info.ComputerFamily,
+            os = info.OsVersion,
             osBuild = info.OsBuild,
             machineArchitecture = info.MachineArchitecture,
             cpu = info.Cpu,
             logicalCores = info.LogicalCores,
             totalMemoryBytes = info.TotalMemoryBytes,
-            gpus = info.Gpus.Select(g => new { name = g.Name, driverVersion = g.DriverVersion, driverDate = g.DriverDate, dedicatedMemoryBytes = g.DedicatedMemoryBytes }),
-            displays = displays.Select(d => new { deviceName = d.DeviceName, friendlyName = d.FriendlyName, width = d.Width, height = d.Height, refreshHz = d.RefreshHz, isPrimary = d.IsPrimary, adapter = d.AdapterName }),
+            gpus = info.Gpus.Select(g => new { name = g.Name, driver = g.DriverVersion, driverDate = g.DriverDate, vramBytes = g.DedicatedMemoryBytes }),
+            displays = displays.Select(d => new { deviceName = d.DeviceName, name = d.FriendlyName, Width = d.Width, Height = d.Height, hz = d.RefreshHz, IsPrimary = d.IsPrimary, adapter = d.AdapterName }),
             usbControllers = info.UsbControllers,
             power = host.GetPowerInfo(),
         });

@@ -13,6 +13,7 @@ public static class StandardChecks
             new GlassesUsbCheck(),
             new GlassesDisplayCheck(),
             new ServiceStaleCheck(),
+            new RuntimeDefaultCheck(),
             new XrAppsCheck(),
             new LogWritableCheck(),
             new CommandPortCheck(),

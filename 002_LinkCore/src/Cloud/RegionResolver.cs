@@ -33,7 +33,7 @@ public sealed class RegionResolver
     public static RegionResolver Shared => s_shared.Value;
 
     /// <summary>Where the question goes.</summary>
-    public const string PlaceHost = "static.region-cloud.example";
+    public static string PlaceHost => Environment.GetEnvironmentVariable("DORVIVIA_PLACE_HOST") ?? "static.region-cloud.example"; // DORVIVIA_PLACE_HOST: a local stand-in
     public const string PlacePath = "/place";
 
     private readonly CloudKeys _keys;

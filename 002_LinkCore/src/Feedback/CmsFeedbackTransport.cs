@@ -36,7 +36,7 @@ public sealed class CmsFeedbackTransport : IFeedbackTransport
     /// Used instead of the regional host whenever TestEnvironment is set, and the region lookup is
     /// then skipped.
     /// </summary>
-    public const string TestHost = "cloud-test.example";
+    public static string TestHost => Environment.GetEnvironmentVariable("DORVIVIA_FEEDBACK_HOST") ?? "cloud-test.example"; // DORVIVIA_FEEDBACK_HOST: a local stand-in
 
     /// <summary>Sent when the report carries no address.</summary>
     public const string NoEmail = "liquid-no-email@mail.example";

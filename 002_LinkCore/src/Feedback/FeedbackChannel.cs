@@ -22,7 +22,7 @@ public static class FeedbackChannel
     /// <summary>
     ///     The deployed transport, read at call time. Null when this binary has no transport.
     /// </summary>
-    public static IFeedbackTransport? Transport { get; set; }
+    public static IFeedbackTransport? Transport { get; set; } = CmsFeedbackTransport.TryCreate(Cloud.CloudKeys.Shared, Cloud.RegionResolver.Shared);
 
     public static async Task<FeedbackOutcome> SubmitAsync(
         FeedbackPackage package,

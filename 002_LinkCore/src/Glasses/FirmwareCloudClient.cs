@@ -18,7 +18,9 @@ namespace Link.Core.Glasses
     {
         public sealed record ListResult(IReadOnlyList<FirmwareCloudRelease> Releases, DateTime FetchedUtc, string Host, bool FromCache);
 
-        public static readonly string[] Hosts = { "cloud.firmware-cn.example", "cloud.firmware-dev.example" };
+        // DORVIVIA_FW_HOSTS (comma-separated host[:port]) replaces the list, e.g. with a local stand-in.
+        public static readonly string[] Hosts = Environment.GetEnvironmentVariable("DORVIVIA_FW_HOSTS") is { Length: > 0 } h
+            ? h.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries) : new[] { "cloud.firmware-cn.example", "cloud.firmware-dev.example" };
         public const string ListPath = "/api/v1/system/firmwarelist";
         public static readonly string[] DownloadHosts = { "downloads-cn.example", "sys.downloads.example" };
         public static readonly TimeSpan CacheAge = TimeSpan.FromHours(24);

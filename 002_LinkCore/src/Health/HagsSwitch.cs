@@ -65,7 +65,7 @@ public static class HagsSwitch
 
 	// Asks the runtime switcher to run an elevated instance of this host
 	// with the turn-off argument.
-	public static Task<(bool Cancelled, string Error)> TurnOffAsync(CancellationToken ct) =>
+	public static Task<(bool Success, string Notice)> TurnOffAsync(CancellationToken ct) =>
 		RuntimeSwitcher.RequestAsync([ TurnOffArg ], ct);
 
 	// ---- adapter-level probe (D3DKMT, gdi32) ----

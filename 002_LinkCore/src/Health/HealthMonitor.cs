@@ -394,8 +394,8 @@ public sealed class HealthMonitor : IDisposable
         // long run are not seen.
         var n = fs.ReadAtLeast(buf, buf.Length, false);
         var run = Encoding.UTF8.GetString(buf, 0, n);
-        // The run ends at the next start banner.
-        var end = run.IndexOf("-service start", StartBanner.Length, StringComparison.Ordinal);
+        // The run ends at the next start banner, searched for past this run's own.
+        var end = run.IndexOf("-service start", run.IndexOf("-service start", StringComparison.Ordinal) + StartBanner.Length, StringComparison.Ordinal);
         if (end >= 0) run = run[..end];
         return DuplicateMarks.Any(m => run.Contains(m, StringComparison.Ordinal));
     }
@@ -675,9 +675,9 @@ public sealed class HealthMonitor : IDisposable
         if (_log.SwitchPendingSince is { } sw && now - sw >= StuckGrace)
             return M("runtime-stuck", HealthLevel.Error, HealthRepair.RestartRuntime);
         if (_log.IntegratedPort is { } integrated)
-            return M("integrated-port", HealthLevel.Warn, HealthRepair.User, [integrated.IntegratedAdapter, integrated.Port]);
+            return M("integrated-port", HealthLevel.Warn, HealthRepair.User, [integrated.Gpu, integrated.DisplayGpu]);
         if (_log.NoDiscretePort is { } noDiscrete)
-            return M("no-discrete-port", HealthLevel.Warn, HealthRepair.None, [noDiscrete.IntegratedAdapter, noDiscrete.Port]);
+            return M("no-discrete-port", HealthLevel.Warn, HealthRepair.None, [noDiscrete.Gpu, noDiscrete.DisplayGpu]);
         // Every app currently in session, not just the first one the page names.
         var apps = _log.Clients.Select(kv => new { Id = kv.Key, Name = kv.Value, Kind = KindOf(kv.Key, kv.Value) })
             .Where(c => !IsOurs(c.Kind))

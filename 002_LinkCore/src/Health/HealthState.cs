@@ -32,7 +32,7 @@ public sealed record HealthState(string Code, HealthLevel Level,
 	/// <summary>
 	/// This relies on HealthLevel values being ordered by severity.
 	/// </summary>
-	public bool IsProblem => Level >= HealthLevel.Warning;
+	public bool IsProblem => Level >= HealthLevel.Warn;
 
 	public bool SameAs(HealthState other) =>
 		Code == other.Code && Level == other.Level && Args.SequenceEqual(other.Args);

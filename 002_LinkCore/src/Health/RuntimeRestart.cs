@@ -11,15 +11,15 @@ public static class RuntimeRestart
         // Release the driver connection before the service process is stopped.
         if (OperatingSystem.IsWindows())
             RuntimeConnection.Instance.Release();
+        // Snapshot the PIDs running before the stop signal, so the wait and the kill touch only
+        // these processes, never one started after the signal.
+        var stopping = ServiceStaleCheck.FindServiceProcesses(host).Select(p => p.Pid).ToHashSet();
         List<ProcessInfo> FindStopping()
         {
             return ServiceStaleCheck.FindServiceProcesses(host)
                 .Where(p => stopping.Contains(p.Pid))
                 .ToList();
         }
-        // Snapshot the PIDs running before the stop signal, so the wait and the kill touch only
-        // these processes, never one started after the signal.
-        var stopping = ServiceStaleCheck.FindServiceProcesses(host).Select(p => p.Pid).ToHashSet();
 
         if (host.SetNamedEvent("Local\\dorvivia-service-stop"))
         {

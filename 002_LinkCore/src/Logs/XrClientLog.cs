@@ -263,7 +263,3 @@ public sealed class XrClientLog
         Changed?.Invoke(e);
     }
 }
-
-/// How a service instance ended, when the service log says so before the service itself goes.
-/// `idle` carries `IdleMs`, the idle time the log gave, in seconds (null if it didn't give one).
-public sealed record ServiceExit(string Reason, int? IdleMs);

@@ -107,7 +107,7 @@ public sealed class DeviceMonitor
         var snap = new MonitorSnapshot(nowUtc,
             GlassesUsbPresent: usb != null,
             GlassesModel: usb == null ? null : GlassesCatalog.Lookup(usb.Pid)?.Name ?? usb.Name,
-            UsbDriver: usb?.Driver,
+            GlassesDriver: usb?.Driver,
             GlassesDisplayPresent: displayPresent || monitorPresent,
             DisplayMode: displayGeometry == null ? (monitorPresent ? "3D" : null) : displayGeometry.Width == 3840 ? "3D" : "2D",
             DisplayHz: displayGeometry?.RefreshHz,
@@ -365,7 +365,7 @@ public sealed class DeviceMonitor
             // The merged event takes the appearance's time. Removing the loss and stepping i back
             // revisits the element that shifted into its slot.
             cast[ai] = new SessionEvent(back.EpochMs, "glasses.display", ModeSwitchText(fromMode, Hz(lost), toMode, Hz(back), seconds),
-                isProblem: false, "glasses.display.modeChanged", ModeSwitchData(fromMode, Hz(lost), toMode, Hz(back), seconds));
+                IsProblem: false, "glasses.display.modeChanged", ModeSwitchData(fromMode, Hz(lost), toMode, Hz(back), seconds));
             cast.RemoveAt(i);
             i--;
         }

@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using System.IO.Compression;
 using System.Text.Json;
-using Link.Core.Artifacts;
-using Link.Core.Support;
 using Microsoft.Win32;
 
 namespace Link.Core.Reports;

@@ -67,8 +67,6 @@ namespace Ocarina.Link
 			while(seg.next != null)
 			{
 				Segment space = new Segment(seg.end+1 , seg.next.start -1);
-				// IsTotallyIn checks start+size <= end. A gap of exactly the requested size is
-				// therefore rejected by one word.
 				if(space.IsTotallyIn(seg.end+1,taille))
 				{
 					// il existe un espaçe qui correspond
@@ -245,7 +243,7 @@ namespace Ocarina.Link
 		
 		public bool IsTotallyIn(int deb,int taille)
 		{
-			if(start > deb || deb+taille > end)
+			if(start > deb || deb+taille-1 > end)
 			{
 				return false;
 			}

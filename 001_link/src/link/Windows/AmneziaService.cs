@@ -145,12 +145,12 @@ internal sealed class AmneziaService : IDisposable
             // wintun.dll resolves from the session core folder.
             SetDefaultDllDirectories(0x1000);
             dllDirectory = AddDllDirectory(core);
-            var library = NativeLibrary.Load(Path.Combine(core, "amnezia-tunnel.dll"));
-            var export = NativeLibrary.GetExport(library, "WireGuardTunnelService");
+            var library = LoadLibrary(Path.Combine(core, "amnezia-tunnel.dll"));
+            var export = GetProcAddress(library, "WireGuardTunnelService");
             var tunnel = Marshal.GetDelegateForFunctionPointer<NativeTunnel>(export);
             // Stops the service when the owning app exits, which makes the blocking tunnel call
             // below return.
-            _ = Task.Run(async () => { await owner.WaitForExitAsync(); using var managed = new ServiceHandle(serviceName); if (managed.Handle != 0) ControlService(managed.Handle, 1, out _); });
+            _ = Task.Run(() => { owner.WaitForExit(); using var managed = new ServiceHandle(serviceName); if (managed.Handle != 0) ControlService(managed.Handle, 1, out _); });
             // Blocks until the tunnel ends.
             tunnel(config, serviceName);
         }
@@ -206,4 +206,10 @@ internal sealed class AmneziaService : IDisposable
 
     [DllImport("kernel32.dll")]
     static extern bool RemoveDllDirectory(nint cookie);
+
+    [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
+    static extern nint LoadLibrary(string path);
+
+    [DllImport("kernel32.dll", CharSet = CharSet.Ansi)]
+    static extern nint GetProcAddress(nint library, string name);
 }

@@ -73,7 +73,8 @@ sealed class MainForm : Form
             catch (IOException error) { MessageBox.Show(this, error.Message, "Остановка VPN", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
             updates.Dispose();
             closing = true;
-            Close();
+            // Re-enabled first: Mono ignores Close() on a disabled form.
+            Enabled = true; Close();
         };
         // Body resizes re-apply card widths, because the cards are sized manually rather than
         // docked.
@@ -364,7 +365,7 @@ sealed class MainForm : Form
         {
             // The 4 MB limit (4,194,304 bytes) matches the paste box's MaxLength.
             if (new FileInfo(dialog.FileName).Length > 4 * 1024 * 1024) throw new ProfileImportException("Файл больше 4 МБ.");
-            var text = await File.ReadAllTextAsync(dialog.FileName, System.Text.Encoding.UTF8);
+            var text = await Task.Run(() => File.ReadAllText(dialog.FileName, System.Text.Encoding.UTF8));
             await Add(text, Path.GetFileNameWithoutExtension(dialog.FileName));
         }, importing: true);
     }
@@ -396,7 +397,7 @@ sealed class MainForm : Form
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
         using var socket = new TcpClient();
         var watch = Stopwatch.StartNew();
-        await socket.ConnectAsync(profile.Host, profile.Port, timeout.Token);
+        await await Task.WhenAny(socket.ConnectAsync(profile.Host, profile.Port), Task.Delay(Timeout.Infinite, timeout.Token));
         MessageBox.Show(this, $"TCP: {watch.ElapsedMilliseconds} мс\nЭто проверка доступности порта, не скорости VPN. При активном VPN запрос идёт через него.", "Link");
     }
 

@@ -1,0 +1,41 @@
+using Link.Core.Analysis;
+using Link.Core.Logs;
+using Link.Core.Monitoring;
+using Xunit;
+
+namespace LinkCore.Tests.Analysis;
+
+public sealed class MomentInspectorTests
+{
+    static readonly DateTime Origin = new(2026, 1, 1, 12, 0, 0, DateTimeKind.Utc);
+
+    static IReadOnlyList<RenderLogBlock> Blocks(params int[] fps)
+    {
+        var parser = new RenderLogParser();
+        for (var i = 0; i < fps.Length; i++)
+            parser.Feed([$"[RENDER_LOG] ===== BEGIN #{i} 12:00:{i:00} =====", $"[RENDER_LOG] app fps={fps[i]} late=0 ontime=90", $"[RENDER_LOG] ===== END #{i} ====="], Origin.AddSeconds(i));
+        return parser.Blocks;
+    }
+
+    [Fact]
+    public void InspectsTheBlockNearestTheMomentWithItsEvents()
+    {
+        var unplug = new SessionEvent(new DateTimeOffset(Origin.AddSeconds(7)).ToUnixTimeMilliseconds(), "glasses.usb", "glasses unplugged", true, "glasses.usb.unplugged");
+
+        var moment = MomentInspector.Inspect(Blocks(60, 60, 60, 60, 60, 60, 60, 20, 60), [unplug], Origin, Origin, "standard", 7.4);
+
+        Assert.True(moment.HasBlock);
+        Assert.Equal(7, moment.Seconds);
+        Assert.Equal((6.0, 8.0), (moment.PreviousSeconds, moment.NextSeconds));
+        Assert.Equal(new MomentEvent(0, "glasses unplugged", true), Assert.Single(moment.Events));
+        Assert.Equal(FindingSeverity.Critical, moment.Insights[0].Severity);   // gravest first
+    }
+
+    [Fact]
+    public void AMomentWithoutABlockSaysSo()
+    {
+        var moment = MomentInspector.Inspect(Blocks(60, 60), [], Origin, Origin, "standard", 30);
+        Assert.False(moment.HasBlock);
+        Assert.Equal((FindingSeverity.Warning, "moment.noData"), (moment.Insights[0].Severity, moment.Insights[0].Text));
+    }
+}
