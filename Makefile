@@ -12,6 +12,7 @@ build:
 	dotnet build 001_link/Link.csproj -v q -nologo
 	dotnet build 002_LinkCore/LinkCore.csproj -v q -nologo
 	dotnet build 001_link/src/Ocarina/Link/Ocarina.Link.csproj -v q -nologo
+	for stub in stubs/*/*.csproj; do dotnet build "$$stub" -v q -nologo || exit 1; done
 
 test: build
 	dotnet test tests/LinkCore.Tests -v q -nologo
