@@ -6,12 +6,9 @@
 // Stored reports go to <data>/<submit_id>.zip and <data>/<submit_id>.json.
 // Served over https on 127.0.0.1 with a self-signed certificate made at start (Certificate, <data>/feedback.crt).
 using System.IO.Compression;
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.Logging;
 
 namespace Stubs;
 
@@ -34,29 +31,9 @@ public sealed class FeedbackServer : IAsyncDisposable
 
     public static async Task<FeedbackServer> StartAsync(string dataDir, string ak, IReadOnlySet<int> sources, long maxBytes = 1 << 20, int port = 0)
     {
-        Directory.CreateDirectory(dataDir);
-        var cert = MakeCertificate();
-        File.WriteAllText(Path.Combine(dataDir, "feedback.crt"), cert.ExportCertificatePem());
-        var builder = WebApplication.CreateSlimBuilder();
-        builder.Logging.ClearProviders();
-        builder.WebHost.ConfigureKestrel(k => k.Listen(System.Net.IPAddress.Loopback, port, l => l.UseHttps(cert)));
-        var app = builder.Build();
         FeedbackServer? server = null;
-        app.MapPost("/api/v1/system/feedback", (HttpContext c) => server!.SubmitAsync(c));
-        await app.StartAsync();
-        server = new FeedbackServer(app, "127.0.0.1:" + new Uri(app.Urls.First()).Port, cert, dataDir, ak, sources, maxBytes);
-        return server;
-    }
-
-    static X509Certificate2 MakeCertificate()
-    {
-        using var rsa = RSA.Create(2048);
-        var req = new CertificateRequest("CN=127.0.0.1", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-        var san = new SubjectAlternativeNameBuilder();
-        san.AddIpAddress(System.Net.IPAddress.Loopback);
-        req.CertificateExtensions.Add(san.Build());
-        using var cert = req.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
-        return X509CertificateLoader.LoadPkcs12(cert.Export(X509ContentType.Pfx), null);
+        var (app, cert, host) = await HttpsStub.StartAsync(dataDir, "feedback.crt", port, a => a.MapPost("/api/v1/system/feedback", (HttpContext c) => server!.SubmitAsync(c)));
+        return server = new FeedbackServer(app, host, cert, dataDir, ak, sources, maxBytes);
     }
 
     async Task SubmitAsync(HttpContext c)

@@ -11,9 +11,8 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.Logging;
+using Stubs;
 
 namespace FirmwareCloud;
 
@@ -42,32 +41,13 @@ public sealed class FirmwareCloudServer : IAsyncDisposable
 
     public static async Task<FirmwareCloudServer> StartAsync(string dataDir, int port = 0)
     {
-        Directory.CreateDirectory(dataDir);
-        var cert = MakeCertificate();
-        File.WriteAllText(Path.Combine(dataDir, "cloud.crt"), cert.ExportCertificatePem());
-        var builder = WebApplication.CreateSlimBuilder();
-        builder.Logging.ClearProviders();
-        builder.WebHost.ConfigureKestrel(k => k.Listen(System.Net.IPAddress.Loopback, port, l => l.UseHttps(cert)));
-        var app = builder.Build();
         FirmwareCloudServer? server = null;
-        app.MapPost("/api/v1/system/firmwarelist", (HttpContext c) => server!.ListAsync(c));
-        app.MapPost("/api/v1/alog", (HttpContext c) => server!.ReportAsync(c));
-        await app.StartAsync();
-        var bound = new Uri(app.Urls.First()).Port;
-        server = new FirmwareCloudServer(app, dataDir, cert, "127.0.0.1:" + bound);
-        return server;
-    }
-
-    static X509Certificate2 MakeCertificate()
-    {
-        using var rsa = RSA.Create(2048);
-        var req = new CertificateRequest("CN=127.0.0.1", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-        var san = new SubjectAlternativeNameBuilder();
-        san.AddIpAddress(System.Net.IPAddress.Loopback);
-        san.AddDnsName("localhost");
-        req.CertificateExtensions.Add(san.Build());
-        using var cert = req.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
-        return X509CertificateLoader.LoadPkcs12(cert.Export(X509ContentType.Pfx), null);
+        var (app, cert, host) = await HttpsStub.StartAsync(dataDir, "cloud.crt", port, a =>
+        {
+            a.MapPost("/api/v1/system/firmwarelist", (HttpContext c) => server!.ListAsync(c));
+            a.MapPost("/api/v1/alog", (HttpContext c) => server!.ReportAsync(c));
+        });
+        return server = new FirmwareCloudServer(app, dataDir, cert, host);
     }
 
     async Task ListAsync(HttpContext c)

@@ -9,9 +9,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.Logging;
 
 namespace Stubs;
 
@@ -32,29 +30,9 @@ public sealed class PlaceServer : IAsyncDisposable
     /// <param name="countries">caller address (e.g. 127.0.0.1) → country name.</param>
     public static async Task<PlaceServer> StartAsync(string dataDir, IReadOnlyDictionary<string, string> keys, IReadOnlyDictionary<string, string> countries, int port = 0)
     {
-        Directory.CreateDirectory(dataDir);
-        var cert = MakeCertificate();
-        File.WriteAllText(Path.Combine(dataDir, "place.crt"), cert.ExportCertificatePem());
-        var builder = WebApplication.CreateSlimBuilder();
-        builder.Logging.ClearProviders();
-        builder.WebHost.ConfigureKestrel(k => k.Listen(System.Net.IPAddress.Loopback, port, l => l.UseHttps(cert)));
-        var app = builder.Build();
         PlaceServer? server = null;
-        app.MapGet("/place", (HttpContext c) => server!.PlaceAsync(c));
-        await app.StartAsync();
-        server = new PlaceServer(app, "127.0.0.1:" + new Uri(app.Urls.First()).Port, cert, keys, countries);
-        return server;
-    }
-
-    internal static X509Certificate2 MakeCertificate()
-    {
-        using var rsa = RSA.Create(2048);
-        var req = new CertificateRequest("CN=127.0.0.1", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-        var san = new SubjectAlternativeNameBuilder();
-        san.AddIpAddress(System.Net.IPAddress.Loopback);
-        req.CertificateExtensions.Add(san.Build());
-        using var cert = req.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
-        return X509CertificateLoader.LoadPkcs12(cert.Export(X509ContentType.Pfx), null);
+        var (app, cert, host) = await HttpsStub.StartAsync(dataDir, "place.crt", port, a => a.MapGet("/place", (HttpContext c) => server!.PlaceAsync(c)));
+        return server = new PlaceServer(app, host, cert, keys, countries);
     }
 
     Task PlaceAsync(HttpContext c)
