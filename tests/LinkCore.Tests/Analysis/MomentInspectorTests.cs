@@ -36,6 +36,6 @@ public sealed class MomentInspectorTests
     {
         var moment = MomentInspector.Inspect(Blocks(60, 60), [], Origin, Origin, "standard", 30);
         Assert.False(moment.HasBlock);
-        Assert.Equal((FindingSeverity.Warning, "moment.noData"), (moment.Insights[0].Severity, moment.Insights[0].Text));
+        Assert.Equal((FindingSeverity.Warning, Link.Core.Localization.L.T("moment.noData")), (moment.Insights[0].Severity, moment.Insights[0].Text));
     }
 }

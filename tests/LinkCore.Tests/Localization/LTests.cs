@@ -26,6 +26,8 @@ public class LTests
             L.SetLanguage("en");
             Assert.Equal(afterFirst, changes);
             Assert.Equal("Runtime 2.4 on port 7", L.F("test.format", "2.4", 7));
+            // The library's own table, read at start, answers as well.
+            Assert.Equal("Service restarted (PID 4 -> 9)", L.F("session.event.serviceRestarted", 4, 9));
             // A template whose arguments do not fit is shown as written.
             Assert.Equal("Runtime {0} on port {1}", L.F("test.format", "2.4"));
             L.SetLanguage(L.Chinese);
