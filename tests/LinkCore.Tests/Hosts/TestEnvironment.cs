@@ -16,7 +16,8 @@ static class TestEnvironment
     [ModuleInitializer]
     internal static void Init()
     {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
+        // Made at once: GetFolderPath gives "" for a data folder that does not exist yet.
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Root, "data")).FullName);
         AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(Root, true); } catch (IOException) { } };
         using var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();

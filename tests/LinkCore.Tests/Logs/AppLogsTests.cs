@@ -44,9 +44,10 @@ public class AppLogsTests
     {
         var appData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "dorvivia-webxr-host", "webxr-console.log");
         var ours = Path.Combine(LinkPaths.LinkDataDir, "webxr-console.log");
+        // The folder may not exist yet in a fresh test root, and File.Delete needs it.
+        Directory.CreateDirectory(LinkPaths.LinkDataDir);
         File.Delete(ours);
         Assert.Equal(appData, AppLogs.WebXrConsoleLog);
-        Directory.CreateDirectory(LinkPaths.LinkDataDir);
         File.WriteAllText(ours, "");
         Assert.Equal(ours, AppLogs.WebXrConsoleLog);
         Assert.Equal(Path.Combine(LinkPaths.LinkDataDir, "webxr-console.prev.log"), AppLogs.WebXrConsolePrevious);
