@@ -19,7 +19,9 @@ static class SessionFixture
         var host = new TestDeviceHost();
         host.Usb.Add(TestDeviceHost.LumaUltra());
         host.StartEnvironment["BENCHMARK_PORT"] = port.ToString();
-        host.StartEnvironment["BENCHMARK_STEP_MS"] = "300";
+        // A rung lasts as long as the session's status period (one ~1 s tick): a shorter auto run can begin and end
+        // between two polls, and the session, never seeing mode=Auto, waits for a run it missed.
+        host.StartEnvironment["BENCHMARK_STEP_MS"] = "1000";
         host.StartEnvironment["BENCHMARK_REPORTS"] = reports;
         var settings = new LinkSettings { BenchmarkPort = port, InstallId = "install-1" };
         OfficialApps.SetOverride(settings, OfficialApps.Benchmark.Id, BenchmarkStub);
