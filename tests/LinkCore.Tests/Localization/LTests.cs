@@ -38,6 +38,20 @@ public class LTests
     }
 
     [Fact]
+    public void TheLibraryStartsInChineseWithEveryEnglishTextAndItsPlaceholders()
+    {
+        // No test leaves SetLanguage changed, so this is the language a caller gets without one.
+        Assert.Equal(L.Chinese, L.Language);
+        Assert.Equal("端口 7777 已被 server（PID 42）占用。", L.F("session.fail.portBusy", 7777, "server", 42));
+        string Placeholders(string key, string language) => string.Join(" ", System.Text.RegularExpressions.Regex.Matches(L.T(key, language), @"\{\d+\}").Select(m => m.Value).Order());
+        Assert.All(L.Keys(L.English), key =>
+        {
+            Assert.Contains(key, L.Keys(L.Chinese));
+            Assert.Equal(Placeholders(key, L.English), Placeholders(key, L.Chinese));
+        });
+    }
+
+    [Fact]
     public void AMissingWordFallsBackToChineseThenToTheKey()
     {
         Assert.Equal("只有中文", L.T("test.chineseOnly", L.English));
