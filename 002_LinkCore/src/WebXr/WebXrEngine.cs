@@ -100,9 +100,8 @@ public static class WebXrEngineLocator
     }
 
     /// <summary>
-    /// The newest packager output under <c>LinkPaths.WebXrEngineDir</c>. Versions are plain
-    /// version strings, so a descending string sort picks the newest one — good enough for a handful
-    /// of folders, and it avoids assuming they all parse as <see cref="Version"/>.
+    /// The newest packager output under <c>LinkPaths.WebXrEngineDir</c>. The version folders are
+    /// ordered as dot versions, without assuming they all parse as <see cref="Version"/>.
     /// </summary>
     private static string? NewestDownloadedExe()
     {
@@ -111,10 +110,10 @@ public static class WebXrEngineLocator
             var root = LinkPaths.WebXrEngineDir;
             if (!Directory.Exists(root)) return null;
 
-            // Ordinal string order, so "9.0.0" sorts above "10.0.0". A folder whose exe is missing
-            // is skipped and the next one is tried.
+            // Numeric dot-version order, so "10.0.0" sorts above "9.0.0". A folder whose exe is
+            // missing is skipped and the next one is tried.
             return Directory.GetDirectories(root)
-                .OrderByDescending(d => d, StringComparer.OrdinalIgnoreCase)
+                .OrderByDescending(Path.GetFileName, Plugins.WebspacePlugin.VersionComparer.Instance)
                 .Select(d => Path.Combine(d, PackagedExeName))
                 .FirstOrDefault(File.Exists);
         }
@@ -195,7 +194,7 @@ public static class WebXrHost
 
             // Lines before the marker are discarded. Only the first marker line counts, and the
             // rest of that line after the marker, trimmed, is the result.
-            while (!p.StandardOutput.EndOfStream)
+            while (true)
             {
                 var line = await p.StandardOutput.ReadLineAsync(cts.Token).ConfigureAwait(false);
                 if (line is null) break;

@@ -1,4 +1,6 @@
 using Link.Core.Benchmark;
+using Link.Core.Bundle;
+using Link.Core.Runtime;
 using Xunit;
 
 namespace LinkCore.Tests.Benchmark;
@@ -26,6 +28,11 @@ public sealed class DiagnosticSessionTests
         Assert.Contains(record.Events, e => e.Code == "benchmark.quit");
         Assert.DoesNotContain(record.Events, e => e.IsProblem);
         Assert.Equal([SessionPhase.Launching, SessionPhase.WaitingForBenchmark, SessionPhase.Running, SessionPhase.Quitting, SessionPhase.Completed], phases.Distinct());
+
+        // Its report, bundled, gives the knee and baseline analysis what they read.
+        var analysis = new BundleBuilder(host, settings).Build(record, new RuntimeSnapshot(null, null, []), null, session.LogTail, "").Analysis!;
+        Assert.Equal((50, 50, 50, 75), (analysis.Counters["knee.cpu"], analysis.Counters["knee.gpu"], analysis.Counters["knee.mixed"], analysis.Counters["baselineAppFps"]));
+        Assert.Contains(analysis.Findings, f => f.Code == "bench.knees");
     }
 
     [Fact]

@@ -40,6 +40,7 @@ public sealed class BundleBuilderTests
     {
         var (host, record, tail) = Session("bundle-" + Guid.NewGuid().ToString("N")[..6]);
         var checks = new Dictionary<string, CheckResult> { ["port.command"] = CheckResult.Pass("free") };
+        host.Power = new PowerInfo(true, false, 40, "Power saver", PowerPlanKind.PowerSaver);
 
         var result = new BundleBuilder(host, new LinkSettings { InstallId = "install-1" })
             .Build(record, new RuntimeSnapshot(null, null, []), checks, tail, "felt fine", new UserFeedback(true, null, false));
@@ -51,7 +52,7 @@ public sealed class BundleBuilderTests
         Assert.Equal(["app.launched", "glasses.usb.unplugged"], report.Events.Select(e => e.Code));
         Assert.Equal(("completed", 1, "felt fine"), (report.Outcome, report.Kpis!.ProblemEvents, report.Note));
         Assert.Equal(new UserFeedback(true, null, false), report.Feedback);
-        Assert.Equal(("test", "DORVIVIA Luma Ultra"), (report.Os, report.GlassesModel));
+        Assert.Equal(("test", "DORVIVIA Luma Ultra", "PowerSaver"), (report.Os, report.GlassesModel, report.PowerPlan));
         Assert.True(Assert.Single(report.Displays).IsGlasses);
         Assert.NotNull(result.Analysis);
 

@@ -42,7 +42,8 @@ sealed class TestDeviceHost : IDeviceHost
     public bool SetNamedEvent(string name) { NamedEvents.Add(name); if (NamedEventWorks) OnNamedEvent?.Invoke(name); return NamedEventWorks; }
     public IReadOnlyList<UsbDeviceInfo> GetUsbDevices() => [.. Usb];
     public IReadOnlyList<DisplayInfo> GetDisplays() => [.. Displays];
-    public PowerInfo GetPowerInfo() => new(false, true, null, null, null);
+    public PowerInfo Power { get; set; } = new(false, true, null, null, null);
+    public PowerInfo GetPowerInfo() => Power;
     public long GetFreeDiskBytes(string anyPathOnTheVolume) => new DriveInfo(Path.GetPathRoot(Path.GetFullPath(anyPathOnTheVolume))!).AvailableFreeSpace;
     public DeviceInfo GetDeviceInfo() => new("test", "0", "cpu", Environment.ProcessorCount, [], 0, "x64", []);
     public void OpenUrl(string url) { }

@@ -54,6 +54,30 @@ public sealed class WebXrEngineTests : IDisposable
         => Assert.Equal("""{"runtime":"Test Runtime","library":"openxr_test.so","app":null}""",
             await WebXrHost.ProbeAsync(Engine(), Manifest(), TimeSpan.FromSeconds(20)));
 
+    [Fact]
+    public async Task ProbeEndsAtItsTimeoutWhenTheEngineSaysNothing()
+    {
+        var hang = Path.Combine(dir, "hang.sh");
+        File.WriteAllText(hang, "#!/bin/sh\nexec sleep 30\n");
+        File.SetUnixFileMode(hang, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        Assert.Null(await WebXrHost.ProbeAsync(new WebXrEngineCandidate(WebXrEngineSource.Custom, hang, null), Manifest(), TimeSpan.FromSeconds(1)));
+        Assert.InRange(clock.Elapsed, TimeSpan.Zero, TimeSpan.FromSeconds(5));
+    }
+
+    [Fact]
+    public void TheNewestDownloadedEngineIsPickedByVersion()
+    {
+        foreach (var version in new[] { "9.0.0", "10.0.0" })
+            File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(LinkPaths.WebXrEngineDir, version)).FullName, WebXrEngineLocator.PackagedExeName), "");
+        try
+        {
+            var downloaded = Assert.Single(WebXrEngineLocator.Candidates(new LinkSettings()));
+            Assert.Equal((WebXrEngineSource.Downloaded, Path.Combine(LinkPaths.WebXrEngineDir, "10.0.0", WebXrEngineLocator.PackagedExeName)), (downloaded.Source, downloaded.ExePath));
+        }
+        finally { Directory.Delete(LinkPaths.WebXrEngineDir, true); }
+    }
+
     [Theory]
     [InlineData(null)]
     [InlineData("Bundled")]
