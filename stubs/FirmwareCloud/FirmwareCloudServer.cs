@@ -98,15 +98,8 @@ public sealed class FirmwareCloudServer : IAsyncDisposable
     }
 
     static bool Signed(HttpContext c, byte[] body, (string Ak, string Sk) keys)
-    {
-        var parts = c.Request.Headers.Authorization.ToString().Split(' ');
-        var date = c.Request.Headers["Web-Date"].ToString();
-        if (parts.Length != 3 || parts[0] != "DORVIVIA" || parts[1] != keys.Ak || date.Length == 0) return false;
-        var md5 = body.Length > 0 ? Convert.ToHexString(MD5.HashData(body)).ToLowerInvariant() : "";
-        var expected = Convert.ToHexString(HMACSHA1.HashData(Encoding.UTF8.GetBytes(keys.Sk),
-            Encoding.UTF8.GetBytes(string.Join("\n", c.Request.Method, c.Request.Path.Value, md5, date, "")))).ToLowerInvariant();
-        return CryptographicOperations.FixedTimeEquals(Encoding.ASCII.GetBytes(expected), Encoding.ASCII.GetBytes(parts[2]));
-    }
+        => HttpsStub.Signed(c, c.Request.Headers["Web-Date"].ToString(),
+            body.Length > 0 ? Convert.ToHexString(MD5.HashData(body)).ToLowerInvariant() : "", ak => ak == keys.Ak ? keys.Sk : null);
 
     static Task Reply(HttpContext c, int status, JsonObject json)
     {

@@ -5,9 +5,7 @@
 // from the address table it is given; an unknown address gets 404, a bad signature 401.
 // Served over https on 127.0.0.1 with a self-signed certificate made at start (Certificate, <data>/place.crt).
 using System.Globalization;
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using System.Text;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 
@@ -37,12 +35,10 @@ public sealed class PlaceServer : IAsyncDisposable
 
     Task PlaceAsync(HttpContext c)
     {
-        var parts = c.Request.Headers.Authorization.ToString().Split(' ');
         var date = c.Request.Headers.Date.ToString();
         var fresh = DateTime.TryParse(date, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out var at)
                     && (DateTime.UtcNow - at).Duration() <= TimeSpan.FromMinutes(15);
-        if (parts.Length != 3 || parts[0] != "DORVIVIA" || !_keys.TryGetValue(parts[1], out var sk) || !fresh
-            || !CryptographicOperations.FixedTimeEquals(Encoding.ASCII.GetBytes(Sign(sk, "GET", c.Request.Path.Value!, date)), Encoding.ASCII.GetBytes(parts[2])))
+        if (!fresh || !HttpsStub.Signed(c, date, "", _keys.GetValueOrDefault))
         {
             c.Response.StatusCode = 401;
             return c.Response.WriteAsJsonAsync(new { error = "bad signature" });
@@ -55,9 +51,6 @@ public sealed class PlaceServer : IAsyncDisposable
         }
         return c.Response.WriteAsJsonAsync(new { ip = address, country = new { name = country } });
     }
-
-    static string Sign(string sk, string method, string path, string date)
-        => Convert.ToHexString(HMACSHA1.HashData(Encoding.UTF8.GetBytes(sk), Encoding.UTF8.GetBytes(string.Join("\n", method, path, "", date, "")))).ToLowerInvariant();
 
     /// <summary>Ends when the host is told to stop (Ctrl+C, SIGTERM).</summary>
     public Task WaitForShutdownAsync() => Microsoft.Extensions.Hosting.HostingAbstractionsHostExtensions.WaitForShutdownAsync(_app);

@@ -1,10 +1,13 @@
 // Shared by the https stand-ins (feedback, place, firmware cloud): a server on 127.0.0.1 over https with a
-// self-signed certificate made at start and written to <data>/<certificate file>.
+// self-signed certificate made at start and written to <data>/<certificate file>, and the signature check of the
+// signed services (place, firmware cloud).
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using System.Text;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
 
 namespace Stubs;
@@ -24,6 +27,19 @@ public static class HttpsStub
         map(app);
         await app.StartAsync();
         return (app, cert, "127.0.0.1:" + new Uri(app.Urls.First()).Port);
+    }
+
+    /// <summary>
+    /// "Authorization: DORVIVIA &lt;ak&gt; &lt;hex HMAC-SHA1(sk, METHOD\npath\nbody-md5\ndate\n)&gt;", where secretOf
+    /// gives the secret of a known access key and null for any other.
+    /// </summary>
+    public static bool Signed(HttpContext c, string date, string bodyMd5, Func<string, string?> secretOf)
+    {
+        var parts = c.Request.Headers.Authorization.ToString().Split(' ');
+        if (parts.Length != 3 || parts[0] != "DORVIVIA" || secretOf(parts[1]) is not { } sk || date.Length == 0) return false;
+        var expected = Convert.ToHexString(HMACSHA1.HashData(Encoding.UTF8.GetBytes(sk),
+            Encoding.UTF8.GetBytes(string.Join("\n", c.Request.Method, c.Request.Path.Value, bodyMd5, date, "")))).ToLowerInvariant();
+        return CryptographicOperations.FixedTimeEquals(Encoding.ASCII.GetBytes(expected), Encoding.ASCII.GetBytes(parts[2]));
     }
 
     static X509Certificate2 MakeCertificate()
