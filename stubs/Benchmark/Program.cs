@@ -41,7 +41,8 @@ object Workload(string name)
 {
     var rungs = Enumerable.Range(0, Rungs).Select(RungLoad).Select(l => new { load = l, appFps = Fps(l), frameP50Ms = Math.Round(1000 / Fps(l), 2), frameP99Ms = Math.Round(1250 / Fps(l), 2), bottleneck = name.ToUpperInvariant() }).ToList();
     var held = rungs.TakeWhile(g => g.appFps >= baselineFps * 0.85).ToList();
-    return new { id = name, displayName = name, unit = "%", phase = name, kneeLoad = held.Count < rungs.Count ? held.LastOrDefault()?.load ?? 0 : (int?)null, bottleneckAtKnee = held.LastOrDefault()?.bottleneck, rungs };
+    var knee = held.LastOrDefault();
+    return new { id = name, displayName = name, unit = "%", phase = name, kneeLoad = held.Count < rungs.Count ? knee?.load ?? 0 : (int?)null, bottleneckAtKnee = knee?.bottleneck, rungs };
 }
 
 string Status()
@@ -59,7 +60,7 @@ string Status()
                 foreach (var name in workloads) results.Add(Workload(name));
                 done = workloads.Length; mode = "Idle"; stage = "idle"; unsaved = true; load = 0; stageStart = clock.Elapsed;
             }
-            else { wl = w; rung = rg; load = 100 * (rg + 1) / Rungs; stage = rg == 0 && w == 1 ? "baseline" : "sweep"; done = w - 1; }
+            else { wl = w; rung = rg; load = RungLoad(rg); stage = rg == 0 && w == 1 ? "baseline" : "sweep"; done = w - 1; }
         }
         var workload = wl > 0 ? workloads[wl - 1] : "-";
         return string.Create(CultureInfo.InvariantCulture,
