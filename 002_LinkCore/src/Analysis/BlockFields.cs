@@ -23,8 +23,9 @@ public static class BlockFields
     {
         var sections = new List<(string Name, List<BlockField> Fields)>();
         // Gapped fields are ONE row per (section, block, key) with every statistic band that
-        // carries it; the value is the row's index so the rows keep their block order.
-        var gapped = new Dictionary<(string Section, string Block, string Key), int>();
+        // carries it; the value is the row's index in that section's own list, so the rows keep
+        // their block order and a repeated header starts fresh rows.
+        var gapped = new Dictionary<(List<BlockField> Section, string Block, string Key), int>();
         string section = "";
         List<BlockField> Current()
         {
@@ -70,7 +71,7 @@ public static class BlockFields
                 string key = pair[..eq];
                 string value = pair[(eq + 1)..];
                 if (stat == null) { fields.Add(new BlockField(section, block, key, null, null, null, value)); continue; }
-                var id = (section, block, key);
+                var id = (fields, block, key);
                 if (!gapped.TryGetValue(id, out int at))
                 {
                     // A placeholder row with every band null is added at first sight. Later avg,

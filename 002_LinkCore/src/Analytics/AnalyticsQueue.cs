@@ -68,7 +68,7 @@ public sealed class AnalyticsQueue
             {
                 // Expired lines count as dropped, so they are reported rather than vanishing
                 // silently.
-                if (e.TimestampUtc < cutoff) { _dropped++; continue; }
+                if (e.TimestampUtc < cutoff) { Interlocked.Increment(ref _dropped); continue; }
                 // A UUID seen earlier in the file wins; later duplicates are skipped.
                 if (_uuids.Add(e.Uuid)) _items.Add(e);
             }
@@ -173,7 +173,7 @@ public sealed class AnalyticsQueue
         // later.
         for (var i = 0; i < n; i++) _uuids.Remove(_items[i].Uuid);
         _items.RemoveRange(0, n);
-        _dropped += n;
+        Interlocked.Add(ref _dropped, n);
     }
 
     // Both best-effort, under _gate.

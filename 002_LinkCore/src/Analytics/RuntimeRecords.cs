@@ -98,13 +98,15 @@ public sealed class RuntimeRecords {
     /// Privacy reset: forget every record without reporting it.
     /// </summary>
     public void DeleteAll() {
+        // A file that could not be deleted is skipped to its current end, so what it held is
+        // not read again; only what is written to it later is.
+        var kept = new Dictionary<string, long>(StringComparer.OrdinalIgnoreCase);
         try {
             if (Directory.Exists(_dir))
-                foreach (var f in Directory.GetFiles(_dir, "*.jsonl")) TryDelete(f);
+                foreach (var f in Directory.GetFiles(_dir, "*.jsonl"))
+                    if (!TryDelete(f)) kept[Path.GetFileName(f)] = new FileInfo(f).Length;
         } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
-        // Offsets are reset even if some deletes failed, so a surviving file is read again from
-        // zero.
-        _offsets = new Dictionary<string, long>();
+        _offsets = kept;
         SaveOffsets(_offsets);
     }
 

@@ -195,6 +195,7 @@ public sealed class DiagnosticSession
         catch (Exception ex) { return L.F("session.fail.startProcess", app.Name, ex.Message); }
 
         _monitor.ExpectAppExit = AppExitExpectation.None;
+        _app?.Process.Dispose();
         _app = new AppProcess(process, app.Name, app.IsBenchmark);
         _current = app;
         Record.AppPid = process.Id;
@@ -448,9 +449,9 @@ public sealed class DiagnosticSession
                 _monitor.Poll();
                 bool runtime = _runtimeCrashed;
                 if (CrashStop(runtime) is { } stopped) return stopped;
-                // The restart is attributed to the rotation entry after index, which is the app
-                // the switch below is about to launch.
-                var crashed = _rotation[(index + 1) % _rotation.Count];
+                // The restart is attributed to the app that crashed, which is still the current one;
+                // the switch below then launches the next.
+                var crashed = _current!;
                 int count = runtime ? ++Record.RuntimeRestarts : ++Record.AppRestarts;
                 _monitor.Raise(crashed.IsBenchmark ? "benchmark" : "app", "app.restarted",
                     L.F(runtime ? "session.event.appRestartedRuntime" : "session.event.appRestarted", crashed.Name, count),

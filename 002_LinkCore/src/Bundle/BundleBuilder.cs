@@ -106,20 +106,23 @@ public sealed class BundleBuilder
             record.Timeline.Select(t => PrivacyScrubber.Scrub(JsonSerializer.Serialize(new { epochMs = t.EpochMs, kind = t.Kind, text = t.Text }, s_jsonLine))),
             new UTF8Encoding(false));
         // Events are sorted by time here, so the file is ordered even if events were recorded out
-        // of order. These lines are not scrubbed, unlike the timeline.
+        // of order. Like the timeline, each line is scrubbed.
         File.WriteAllLines(Path.Combine(sessionDir, "events.jsonl"),
-            record.Events.OrderBy(e => e.EpochMs).Select(e => JsonSerializer.Serialize(new { t = e.EpochMs, kind = e.Kind, code = e.Code, problem = e.IsProblem, data = e.Data, text = e.Message }, s_jsonLine)),
+            record.Events.OrderBy(e => e.EpochMs).Select(e => PrivacyScrubber.Scrub(JsonSerializer.Serialize(new { t = e.EpochMs, kind = e.Kind, code = e.Code, problem = e.IsProblem, data = e.Data, text = e.Message }, s_jsonLine))),
             new UTF8Encoding(false));
 
         // Only the part of the service log from the session's start offset is read, then scrubbed
-        // before it is written.
-        File.WriteAllBytes(Path.Combine(logsDir, Path.GetFileName(logTail.Path)), PrivacyScrubber.ScrubUtf8(LogSlice.Read(logTail.Path, record.LogStartOffset)));
-        var stem = Path.GetFileNameWithoutExtension(logTail.Path);
-        // The setup portion may span the previous rotated log ("<stem>.prev.log"), so both paths
-        // are passed. An empty result writes no setup file.
-        var setupLog = RunSetupLog.Read(logTail.Path, Path.Combine(Path.GetDirectoryName(logTail.Path) ?? "", stem + ".prev.log"), record.LogStartOffset);
-        if (setupLog.Length > 0)
-            File.WriteAllBytes(Path.Combine(logsDir, stem + "-setup.log"), PrivacyScrubber.ScrubUtf8(setupLog));
+        // before it is written. Without a log tail there is no service log to bundle.
+        if (logTail is not null)
+        {
+            File.WriteAllBytes(Path.Combine(logsDir, Path.GetFileName(logTail.Path)), PrivacyScrubber.ScrubUtf8(LogSlice.Read(logTail.Path, record.LogStartOffset)));
+            var stem = Path.GetFileNameWithoutExtension(logTail.Path);
+            // The setup portion may span the previous rotated log ("<stem>.prev.log"), so both paths
+            // are passed. An empty result writes no setup file.
+            var setupLog = RunSetupLog.Read(logTail.Path, Path.Combine(Path.GetDirectoryName(logTail.Path) ?? "", stem + ".prev.log"), record.LogStartOffset);
+            if (setupLog.Length > 0)
+                File.WriteAllBytes(Path.Combine(logsDir, stem + "-setup.log"), PrivacyScrubber.ScrubUtf8(setupLog));
+        }
         CopyPlayerLogs(record, logsDir);
         // Runtime pose-age/timing traces written during the session.
         PoseDumps.CopyWritten(LinkPaths.XrRuntimeDataDir, Path.Combine(logsDir, "posedump"), record.StartedUtc.ToLocalTime(), (record.EndedUtc ?? DateTime.UtcNow).ToLocalTime());

@@ -741,6 +741,8 @@ namespace Link.Core.Health
             FirmwareOld = false;
             NoDirectMode = false;
             DirectModeProbe = null;
+            DirectMode = false;
+            FallbackTo2dAt = null;
             IntegratedPort = null;
             NoDiscretePort = null;
             CrossGpu = null;
@@ -793,6 +795,8 @@ namespace Link.Core.Health
             PanelMode = s.PanelMode;
             NoDirectMode = s.NoDirectMode;
             DirectModeProbe = s.DirectModeProbe;
+            DirectMode = s.DirectMode;
+            FallbackTo2dAt = s.FallbackTo2dAt;
             HagsOnGpu = s.HagsOnGpu;
             Windows10 = s.Windows10;
             GpuNoDirectMode = s.GpuNoDirectMode;

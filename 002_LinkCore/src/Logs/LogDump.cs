@@ -13,10 +13,10 @@ public static class HubLog {
     internal static string? PathOverride { get; set; }
 
     /// <summary>
-    /// Built from LinkPaths.LinkLog, not Path, so a PathOverride still rolls over to the real log's
-    /// .prev.log.
+    /// Built from Path, so a PathOverride rolls over beside itself and leaves the real log's
+    /// .prev.log alone.
     /// </summary>
-    public static string PreviousPath => System.IO.Path.ChangeExtension(LinkPaths.LinkLog, ".prev.log");
+    public static string PreviousPath => System.IO.Path.ChangeExtension(Path, ".prev.log");
 
     /// <summary>
     /// 4 MB; the check runs before each append, so the file can end slightly past this before it

@@ -72,9 +72,10 @@ public sealed class WebXrLibrary
         if (Directory.Exists(path))
         {
             CopyDir(path, dest);
-            // The copy has already been made by now, so a folder with no HTML leaves an
-            // empty-of-pages directory behind before the exception.
-            entry = FindEntry(dest) ?? throw new FileNotFoundException(L.T("core.webxr.noHtmlInFolder"));
+            // The copy has already been made by now, so a folder with no HTML has it deleted
+            // before the exception.
+            if (FindEntry(dest) is not { } found) { Directory.Delete(dest, recursive: true); throw new FileNotFoundException(L.T("core.webxr.noHtmlInFolder")); }
+            entry = found;
             title ??= new DirectoryInfo(path).Name;
         }
         else if (File.Exists(path) && path.EndsWith(".html", StringComparison.OrdinalIgnoreCase))
@@ -88,6 +89,7 @@ public sealed class WebXrLibrary
         }
         else
         {
+            Directory.Delete(dest);
             throw new ArgumentException(L.T("core.webxr.htmlOnly"), nameof(path));
         }
 
@@ -122,7 +124,8 @@ public sealed class WebXrLibrary
 
             if (File.Exists(metaPath))
             {
-                var m = JsonSerializer.Deserialize<Meta>(File.ReadAllText(metaPath));
+                Meta? m = null;
+                try { m = JsonSerializer.Deserialize<Meta>(File.ReadAllText(metaPath)); } catch (JsonException) { }
                 if (m is not null)
                 {
                     title = m.Title;
@@ -131,7 +134,7 @@ public sealed class WebXrLibrary
                     entry = Path.Combine(dir, m.Entry);
                 }
             }
-            // A meta.json with no usable content falls back to searching the folder for an entry.
+            // A meta.json that is malformed or has no usable content falls back to searching the folder for an entry.
             entry ??= FindEntry(dir);
             if (entry is null) return null;
 

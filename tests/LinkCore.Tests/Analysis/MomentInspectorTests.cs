@@ -38,4 +38,14 @@ public sealed class MomentInspectorTests
         Assert.False(moment.HasBlock);
         Assert.Equal((FindingSeverity.Warning, Link.Core.Localization.L.T("moment.noData")), (moment.Insights[0].Severity, moment.Insights[0].Text));
     }
+
+    [Fact]
+    public void ARepeatedSectionGetsItsOwnRowsForAGappedField()
+    {
+        var sections = BlockFields.Parse(["----- cpu -----", "core 0 avg temp=50", "----- gpu -----", "gpu load=1", "----- cpu -----", "core 0 min temp=40"]);
+
+        Assert.Equal(["cpu", "gpu", "cpu"], sections.Select(s => s.Name));
+        Assert.Equal(new BlockField("cpu", "core 0", "temp", "50", null, null, null), Assert.Single(sections[0].Fields));
+        Assert.Equal(new BlockField("cpu", "core 0", "temp", null, "40", null, null), Assert.Single(sections[2].Fields));
+    }
 }

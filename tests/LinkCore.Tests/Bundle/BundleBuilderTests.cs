@@ -41,6 +41,8 @@ public sealed class BundleBuilderTests
         var (host, record, tail) = Session("bundle-" + Guid.NewGuid().ToString("N")[..6]);
         var checks = new Dictionary<string, CheckResult> { ["port.command"] = CheckResult.Pass("free") };
         host.Power = new PowerInfo(true, false, 40, "Power saver", PowerPlanKind.PowerSaver);
+        var exe = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "apps", "tool.exe");
+        record.Events.Add(new SessionEvent(record.Events[0].EpochMs + 1, "app", $"{exe} could not start for someone@example.com", true, "app.launchFailed", new Dictionary<string, string> { ["exe"] = exe }));
 
         var result = new BundleBuilder(host, new LinkSettings { InstallId = "install-1" })
             .Build(record, new RuntimeSnapshot(null, null, []), checks, tail, "felt fine", new UserFeedback(true, null, false));
@@ -49,16 +51,23 @@ public sealed class BundleBuilderTests
             foreach (var name in new[] { "summary.json", "device.json", "runtime.json", "events.jsonl", "timeline.jsonl", "note.txt", "analysis.json" })
                 Assert.Contains(zip.Entries, e => e.FullName == $"{record.SessionId}/{name}");
         var report = SessionReport.Load(result.Directory, imported: false);
-        Assert.Equal(["app.launched", "glasses.usb.unplugged"], report.Events.Select(e => e.Code));
-        Assert.Equal(("completed", 1, "felt fine"), (report.Outcome, report.Kpis!.ProblemEvents, report.Note));
+        Assert.Equal(["app.launched", "glasses.usb.unplugged", "app.launchFailed"], report.Events.Select(e => e.Code));
+        Assert.Equal(("completed", 2, "felt fine"), (report.Outcome, report.Kpis!.ProblemEvents, report.Note));
         Assert.Equal(new UserFeedback(true, null, false), report.Feedback);
         Assert.Equal(("test", "DORVIVIA Luma Ultra", "PowerSaver"), (report.Os, report.GlassesModel, report.PowerPlan));
         Assert.True(Assert.Single(report.Displays).IsGlasses);
         Assert.NotNull(result.Analysis);
 
-        var timeline = File.ReadAllText(Path.Combine(result.Directory, "timeline.jsonl"));
-        Assert.DoesNotContain(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), timeline);
-        Assert.DoesNotContain("someone@example.com", timeline);
+        foreach (var name in new[] { "timeline.jsonl", "events.jsonl" })
+        {
+            var text = File.ReadAllText(Path.Combine(result.Directory, name));
+            Assert.DoesNotContain(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), text);
+            Assert.DoesNotContain("someone@example.com", text);
+        }
+
+        // Without a service log tail the bundle is still built, with no service log in it.
+        var untailed = new BundleBuilder(host, new LinkSettings()).Build(record, new RuntimeSnapshot(null, null, []), null, null, "");
+        Assert.True(File.Exists(untailed.ZipPath));
     }
 
     [Theory]
