@@ -62,11 +62,14 @@ namespace Link {
                 return Links[0].InitComm();
 
             Exception Failure = null;
+            bool Waiting = false;
 
             foreach (ILink Link in Links) {
                 try {
-                    if (Link.InitComm() == 0)
+                    if (Link.InitComm() == 0) {
+                        Waiting = true;
                         continue;
+                    }
 
                     Links.Remove(Link);
                     Dispose();
@@ -79,7 +82,8 @@ namespace Link {
                 }
             }
 
-            if (Failure != null)
+            // A failing link matters only when no other link is still waiting.
+            if (!Waiting && Failure != null)
                 throw Failure;
 
             return 0; // return "comm OK - waiting for data"

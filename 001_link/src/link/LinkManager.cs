@@ -363,7 +363,8 @@ namespace Link
                     _CurrentDirectory = DirManager.Instance.WorkingDir;
                     break;
                 case (uint)ChangeDir.ParentDir:
-                    if (_CurrentDirectory.Parent != null)
+                    // The working directory is the top: the peer can't go above it.
+                    if (_CurrentDirectory.Parent != null && IsInsideDirectory(_CurrentDirectory.FullName.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), DirManager.Instance.WorkingDir))
                         _CurrentDirectory = _CurrentDirectory.Parent;
                     break;
                 default:
@@ -456,7 +457,7 @@ namespace Link
             {
                 _FileStream.Dispose();
                 _FileStream = null;
-                _FileIdx = 0;
+                _FileIdx = uint.MaxValue;
 
                 Progress.FileSize = 0u;
                 Progress.FileProgress = 0;
@@ -528,7 +529,7 @@ namespace Link
                 OffsetInFile += ChunkSize;
             }
 
-            Progress.FileProgress = (int)(((offset + size) * 100) / _FileInfo.Length);
+            Progress.FileProgress = (int)(((long)(offset + size) * 100) / Math.Max(1L, _FileInfo.Length));
         }
 
         private void Process_PutFile(string fileName, uint fileSize)
@@ -644,7 +645,7 @@ namespace Link
                     ChunkSize = (uint)Math.Min((long)(fileSize - OffsetInFile), (long)_FileBuffer.Length);
                     _Link.ReadBufferFromLink(ref _FileBuffer, 0, ChunkSize);
                     DstFile.Write(_FileBuffer, 0, (int)ChunkSize);
-                    Progress.FileProgress = (int)((OffsetInFile * 100) / fileSize);
+                    Progress.FileProgress = (int)(((long)OffsetInFile * 100) / fileSize);
                     OffsetInFile += ChunkSize;
                 }
             }

@@ -63,6 +63,14 @@ namespace Link {
 					so.client.BeginReceiveFrom(rxdata,0,rxdata.Length,SocketFlags.None,ref so.endpoint, 
 									 new AsyncCallback(ReceiveCallback),so);
 				} catch {
+					// A failed receive or reply, such as a reset after answering a closed port,
+					// still leaves the responder listening for the next request.
+					try {
+						UdpState so = (UdpState)ar.AsyncState;
+						so.client.BeginReceiveFrom(rxdata,0,rxdata.Length,SocketFlags.None,ref so.endpoint, 
+										 new AsyncCallback(ReceiveCallback),so);
+					} catch {
+					}
 				}
 			}
 		}
@@ -132,8 +140,10 @@ namespace Link {
 					throw new Exception("User Aborted");
 				
 				Socket sock = handler;
-				start += sock.Receive(buffer, offset+start, size-start, SocketFlags.None);
-				connected &= (connected & sock.Connected);
+				int received = sock.Receive(buffer, offset+start, size-start, SocketFlags.None);
+				start += received;
+				// A peer that closed the connection reads as 0 bytes while Connected stays true.
+				connected &= (connected & sock.Connected & received > 0);
 			} 
 			
                 

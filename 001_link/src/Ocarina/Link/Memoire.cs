@@ -178,7 +178,7 @@ namespace Ocarina.Link
 			{
 				if(mem[i]!=null)
 				{
-					mot = mot + "\t<MOTMEMOIRE valeur=\""+mem[i].code+"\" comment=\""+mem[i].comment+"\" />\n";
+					mot = mot + "\t<MOTMEMOIRE valeur=\""+mem[i].code+"\" comment=\""+System.Security.SecurityElement.Escape(mem[i].comment)+"\" />\n";
 				}
 				else 
 				{

@@ -37,7 +37,7 @@ namespace Ocarina.Link
 			XmlElement racine = doc.DocumentElement;
 			if(racine.Name != "ROOTMXML")
 			{
-				new Exception("Erreur dans le fichier de configuration, <ROOTMXML ...> attendu.");
+				throw new Exception("Erreur dans le fichier de configuration, <ROOTMXML ...> attendu.");
 			}
 			foreach(XmlElement ele in racine)
 			{

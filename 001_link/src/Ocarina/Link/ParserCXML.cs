@@ -26,7 +26,7 @@ namespace Ocarina.Link
 			XmlElement racine = doc1.DocumentElement;
 			if(racine.Name != "ROOTCXML")
 			{
-				new Exception("Erreur dans le fichier de configuration, <ROOTOXML ...> attendu.");
+				throw new Exception("Erreur dans le fichier de configuration, <ROOTCXML ...> attendu.");
 			}
 			
 			XmlElement cpuinfo = (XmlElement)racine["CPUINFOS"];

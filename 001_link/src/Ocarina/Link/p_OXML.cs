@@ -60,7 +60,7 @@ namespace Ocarina.Link
 			// recherche du nom du script
 			while(code.IndexOf("[") >= 0)
 			{
-				code=code.Substring(0,code.IndexOf('[')-1)+script.GiveMeCode(nom,"0","0")+code.Substring(code.IndexOf('[')+1);
+				code=code.Substring(0,code.IndexOf('['))+script.GiveMeCode(nom,"0","0")+code.Substring(code.IndexOf(']')+1);
 			}
 			// caclul de la taille
 			return code.Length;

@@ -29,6 +29,8 @@ sealed class MainForm : Form
     /// refreshes are spread out.
     /// </summary>
     readonly System.Windows.Forms.Timer refresh = new() { Interval = 60_000 };
+    /// <summary>When each subscription was last refreshed in the background, so one that fails waits its hour like the rest.</summary>
+    readonly Dictionary<Subscription, DateTime> refreshTried = new();
 
     public MainForm()
     {
@@ -82,11 +84,12 @@ sealed class MainForm : Form
         refresh.Tick += async (_, _) =>
         {
             if (busy) return;
-            // Only subscriptions with a URL and more than an hour since their last update qualify.
+            // Only subscriptions with a URL, more than an hour since their last update and no
+            // background try within the hour qualify, so a failing one doesn't hold up the rest.
             // The tick is skipped while another operation runs. The refresh is silent, so
             // background failures show no dialog.
-            var due = state.Subscriptions.FirstOrDefault(s => s.Url != null && DateTime.Now - s.Updated > TimeSpan.FromHours(1));
-            if (due != null) await Run(async () => await Refresh(due), silent: true, importing: true);
+            var due = state.Subscriptions.FirstOrDefault(s => s.Url != null && DateTime.Now - s.Updated > TimeSpan.FromHours(1) && !(refreshTried.TryGetValue(s, out var tried) && DateTime.Now - tried < TimeSpan.FromHours(1)));
+            if (due != null) { refreshTried[due] = DateTime.Now; await Run(async () => await Refresh(due), silent: true, importing: true); }
         };
         updates.Changed += () =>
         {
@@ -110,7 +113,9 @@ sealed class MainForm : Form
         button.Click += handler;
         return button;
     }
-    Label Label(string text, int height = 48, bool big = false) => new() { Text = text, Height = height, ForeColor = big ? Color.White : Muted, Font = new Font("Segoe UI", big ? 19 : 11, big ? FontStyle.Bold : FontStyle.Regular), Margin = new Padding(0, 12, 0, 8), AutoEllipsis = true };
+    // Shared by every label a render makes, so re-renders create no fonts.
+    static readonly Font LabelFont = new("Segoe UI", 11), BigLabelFont = new("Segoe UI", 19, FontStyle.Bold);
+    Label Label(string text, int height = 48, bool big = false) => new() { Text = text, Height = height, ForeColor = big ? Color.White : Muted, Font = big ? BigLabelFont : LabelFont, Margin = new Padding(0, 12, 0, 8), AutoEllipsis = true };
 
     void ResizeCards()
     {
