@@ -29,7 +29,7 @@ sealed class MainForm : Form
     /// refreshes are spread out.
     /// </summary>
     readonly System.Windows.Forms.Timer refresh = new() { Interval = 60_000 };
-    /// <summary>When each subscription was last refreshed in the background, so one that fails waits its hour like the rest.</summary>
+    /// <summary>When each subscription was last tried in the background, so one that fails waits its hour like the rest.</summary>
     readonly Dictionary<Subscription, DateTime> refreshTried = new();
 
     public MainForm()
