@@ -8,7 +8,7 @@ namespace Ocarina.Link
 	/// </summary>
 	public class ParserCXML
 	{
-		private XmlDocument doc1 = null;
+		private XmlDocument doc = null;
 		public int nbrbit=8;
 		public string filescript=null;
 		public string striptadress="";
@@ -21,9 +21,9 @@ namespace Ocarina.Link
 		
 		public bool LoadConfig(string filename)
 		{
-			doc1 = new System.Xml.XmlDocument();
-			doc1.Load(filename);
-			XmlElement racine = doc1.DocumentElement;
+			doc = new System.Xml.XmlDocument();
+			doc.Load(filename);
+			XmlElement racine = doc.DocumentElement;
 			if(racine.Name != "ROOTCXML")
 			{
 				throw new Exception("Erreur dans le fichier de configuration, <ROOTCXML ...> attendu.");

@@ -52,19 +52,19 @@ namespace Ocarina.Link
 				bool erreur = false;
 				foreach(ParserOXML xml1 in parseroxml)
 				{
-					foreach(Etiquette eti1 in xml1.etiquettes)
+					foreach(Etiquette eti in xml1.etiquettes)
 					{
 						// Contains relies on Etiquette.Equals, which compares names only. Two
 						// labels with the same name clash even when they come from different
 						// files.
-						if(alletiquette.Contains(eti1))
+						if(alletiquette.Contains(eti))
 						{
 							erreur = true;
-							Console.WriteLine("Erreur : l'etiquette " + eti1.nom + " est définie à deux endroits différents.");
+							Console.WriteLine("Erreur : l'etiquette " + eti.nom + " est définie à deux endroits différents.");
 						}
 						else
 						{
-							alletiquette.Add(eti1);
+							alletiquette.Add(eti);
 						}
 					} // fin parser xml
 				} // fin boucle
@@ -72,31 +72,31 @@ namespace Ocarina.Link
 				if(erreur)return ;
 				
 				// placement selon mapping
-				foreach(InfoMapping map1 in P_MXML.filemaped)
+				foreach(InfoMapping map in P_MXML.filemaped)
 				{
 					// recherche de l'ojet parser XML associer
-					if(entrees.IndexOf(map1.file)<0)
+					if(entrees.IndexOf(map.file)<0)
 					{
-						Console.WriteLine("Erreur dans le fichier de mapping, "+map1.file+" ne fait pas partie des fichiers en entrées.");
+						Console.WriteLine("Erreur dans le fichier de mapping, "+map.file+" ne fait pas partie des fichiers en entrées.");
 						return ;
 					}
 					// Parsers were added in the same order as the input files, so the index of the
 					// file name also selects its parser.
-					xml = (ParserOXML)parseroxml[entrees.IndexOf(map1.file)];
+					xml = (ParserOXML)parseroxml[entrees.IndexOf(map.file)];
 					
 					// placement du data selon mapping
-					if(map1.adress_data!= -1)
+					if(map.adress_data!= -1)
 					{
-						adr  = map1.adress_data;;
-						foreach(GiveMeInfo giv2 in xml.datas)
+						adr  = map.adress_data;;
+						foreach(GiveMeInfo giv in xml.datas)
 						{
-							giv2.adresse = adr;
+							giv.adresse = adr;
 							// The size is in bits divided by the word width. With 16 bits and a
 							// width of 8, the address moves on by 2.
-							adr += giv2.Taille(Script,scriptadress) / P_CXML.nbrbit;
+							adr += giv.Taille(Script,scriptadress) / P_CXML.nbrbit;
 						}
 						// reservation de la zone
-						seg = new Segment(map1.adress_data, map1.adress_data + (adr - map1.adress_data)-1);
+						seg = new Segment(map.adress_data, map.adress_data + (adr - map.adress_data)-1);
 						if(mem.reserve(seg) == false)
 						{
 							Console.WriteLine("Erreur de segment: les segments se chevauchent.");
@@ -105,16 +105,16 @@ namespace Ocarina.Link
 					}
 					
 					// placement du text selon mapping
-					if(map1.adress_text != -1)
+					if(map.adress_text != -1)
 					{
-						adr  = map1.adress_text;;
-						foreach(GiveMeInfo giv2 in xml.texts)
+						adr  = map.adress_text;;
+						foreach(GiveMeInfo giv in xml.texts)
 						{
-							giv2.adresse = adr;
-							adr += giv2.Taille(Script,scriptadress) / P_CXML.nbrbit;
+							giv.adresse = adr;
+							adr += giv.Taille(Script,scriptadress) / P_CXML.nbrbit;
 						}
 						// reservation de la zone
-						seg = new Segment(map1.adress_text, map1.adress_text + (adr - map1.adress_text)-1);
+						seg = new Segment(map.adress_text, map.adress_text + (adr - map.adress_text)-1);
 						if(mem.reserve(seg) == false)
 						{
 							Console.WriteLine("Erreur de segment: les segments se chevauchent.");

@@ -78,9 +78,9 @@ internal sealed class AmneziaService : IDisposable
 
             // Control code 1 asks the service to stop; the loop below waits up to 15 seconds.
             ControlService(handle, 1, out _);
-            var stopped = System.Diagnostics.Stopwatch.StartNew();
+            var watch = System.Diagnostics.Stopwatch.StartNew();
             var serviceReportedStopped = false;
-            while (stopped.Elapsed < TimeSpan.FromSeconds(15))
+            while (watch.Elapsed < TimeSpan.FromSeconds(15))
             {
                 if (owner?.HasExited == true) return true;
                 if (QueryServiceStatusEx(handle, 0, out var current, Marshal.SizeOf<ServiceStatus>(), out _) && current.State == 1) { serviceReportedStopped = true; break; }
@@ -128,7 +128,7 @@ internal sealed class AmneziaService : IDisposable
         if (args.Length != 5 || !int.TryParse(args[3], out var ownerPid) || !long.TryParse(args[4], out var ownerTicks)) return true;
         var configPath = args[1]; var serviceName = args[2];
         if (!OwnedSession(configPath, serviceName)) return true;
-        var secretOwner = false;
+        var ownerVerified = false;
         nint dllDirectory = 0;
         try
         {
@@ -136,7 +136,7 @@ internal sealed class AmneziaService : IDisposable
             // A matching PID with a different start time belongs to another process; then nothing
             // is run or deleted.
             if (owner.StartTime.ToUniversalTime().Ticks != ownerTicks) return true;
-            secretOwner = true;
+            ownerVerified = true;
             // Configs over 4 MiB are refused before they are read.
             if (new FileInfo(configPath).Length > 4 * 1024 * 1024) return true;
             var config = AmneziaConfig.Parse(File.ReadAllText(configPath, new System.Text.UTF8Encoding(false, true))).Text;
@@ -160,8 +160,8 @@ internal sealed class AmneziaService : IDisposable
             if (dllDirectory != 0) RemoveDllDirectory(dllDirectory);
             // Only a verified owner run removes the service and its config, so a forged call
             // cannot delete another session.
-            if (secretOwner) { using var service = new ServiceHandle(serviceName); if (service.Handle != 0) DeleteService(service.Handle); }
-            if (secretOwner) try { File.Delete(configPath); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+            if (ownerVerified) { using var service = new ServiceHandle(serviceName); if (service.Handle != 0) DeleteService(service.Handle); }
+            if (ownerVerified) try { File.Delete(configPath); } catch (IOException) { } catch (UnauthorizedAccessException) { }
         }
         return true;
     }
