@@ -4,7 +4,7 @@ using Link.Core.Localization;
 
 namespace Link.Core.Checks;
 
-/// <summary>Benchmark ve diğer bilinen uygulamalar bulunabiliyor mu?</summary>
+/// <summary>Can the benchmark and the other known apps be found?</summary>
 public sealed class BenchmarkInstalledCheck : CheckBase, ISettingsFix
 {
     public const string ProgramsSection = "programs";
@@ -24,15 +24,15 @@ public sealed class BenchmarkInstalledCheck : CheckBase, ISettingsFix
 
         // Other known apps only warn when missing; the benchmark itself is excluded from this
         // list.
-        var eksik = OfficialApps.Known
+        var missing = OfficialApps.Known
             .Where(a => !a.IsBenchmark && !OfficialApps.Locate(a, context.Settings).Found)
             .Select(a => a.Name)
             .ToList();
 
-        if (eksik.Count > 0)
+        if (missing.Count > 0)
         {
-            var liste = string.Join(L.T("analysis.listSeparator"), eksik);
-            return Task.FromResult(CheckResult.Warn(L.F("check.benchmark.othersMissing", liste), L.F("check.benchmark.othersMissingDetail", liste, bench.ExePath)));
+            var names = string.Join(L.T("analysis.listSeparator"), missing);
+            return Task.FromResult(CheckResult.Warn(L.F("check.benchmark.othersMissing", names), L.F("check.benchmark.othersMissingDetail", names, bench.ExePath)));
         }
 
         // The date uses invariant culture in a fixed format; an unknown modification time leaves

@@ -3,7 +3,7 @@ using Link.Core.Localization;
 
 namespace Link.Core.Checks;
 
-/// <summary>Komut portunu başka bir süreç dinliyor mu?</summary>
+/// <summary>Is another process listening on the command port?</summary>
 public sealed class CommandPortCheck : CheckBase
 {
     public override string Id       => "port.command";

@@ -2,7 +2,7 @@ using Link.Core.Localization;
 
 namespace Link.Core.Checks;
 
-/// <summary>Service log dosyası: var mı, açılabiliyor mu, ne kadar büyük.</summary>
+/// <summary>The service log file: does it exist, can it be opened, how big is it.</summary>
 public sealed class LogWritableCheck : CheckBase
 {
     public override string Id    => "log.writable";
@@ -27,7 +27,7 @@ public sealed class LogWritableCheck : CheckBase
                 return Task.FromResult(CheckResult.Pass(L.F("check.log.size", stream.Length / 1024), path));
             }
 
-            // Henüz dosya yoksa klasöre yazılabildiğini yokla.
+            // No log file yet: probe that the folder is writable.
             var probe = Path.Combine(dir, ".link-probe");
             File.WriteAllText(probe, "");
             File.Delete(probe);

@@ -6,7 +6,7 @@ using Link.Core.Runtime;
 
 namespace Link.Core.Checks;
 
-/// <summary>Service çalışıyor mu, kullanan var mı?</summary>
+/// <summary>Is the service running, and is anyone using it?</summary>
 public sealed class ServiceStaleCheck : CheckBase
 {
     public override string Id      => "service.stale";
@@ -40,23 +40,23 @@ public sealed class ServiceStaleCheck : CheckBase
             // Only when more than one distinct client is listed is the foreground client marked,
             // since with one client the marker tells nothing. Repeated names show their count once
             // instead of being listed again.
-            string bwd((string n, int c, bool f) g)
+            string FormatGroup((string n, int c, bool f) g)
             {
                 string a = g.c > 1 ? L.F("health.client.repeat", g.n, g.c) : g.n;
                 return g.f && groups.Count > 1 ? L.F("health.client.foreground", a) : a;
             }
-            var baslik = string.Join(L.T("health.client.separator"), groups.Select(bwd));
+            var clientList = string.Join(L.T("health.client.separator"), groups.Select(FormatGroup));
 
             // Up to two groups fit in the headline; with three or more, the headline shows the
             // first group and the total client count, and the full list moves to the detail.
             return Task.FromResult(groups.Count <= 2
-                ? CheckResult.Pass(L.F("check.service.inUse", baslik))
-                : CheckResult.Pass(L.F("check.service.inUseMany", bwd(groups[0]), clients.Count),
-                                   L.F("check.service.inUseDetail", baslik)));
+                ? CheckResult.Pass(L.F("check.service.inUse", clientList))
+                : CheckResult.Pass(L.F("check.service.inUseMany", FormatGroup(groups[0]), clients.Count),
+                                   L.F("check.service.inUseDetail", clientList)));
         }
 
         var p    = procs[0];
-        var sure = p.StartTime.HasValue
+        var since = p.StartTime.HasValue
             ? L.F("check.service.since", p.StartTime.Value.ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture))
             : "";
 
@@ -64,8 +64,8 @@ public sealed class ServiceStaleCheck : CheckBase
         // an empty list that proves the service idle. Both are warnings because the service is
         // running.
         return Task.FromResult(clients is null
-            ? CheckResult.Warn(L.F("check.service.running", sure), L.T("check.service.unknownUsersDetail"))
-            : CheckResult.Warn(L.F("check.service.idle", sure), L.T("check.service.runningDetail")));
+            ? CheckResult.Warn(L.F("check.service.running", since), L.T("check.service.unknownUsersDetail"))
+            : CheckResult.Warn(L.F("check.service.idle", since), L.T("check.service.runningDetail")));
     }
 
     protected override Task DoFixAsync(CheckContext context, CancellationToken cancellationToken) =>

@@ -4,12 +4,12 @@ using Link.Core.Localization;
 namespace Link.Core.Checks;
 
 /// <summary>
-/// Benchmark'ı etkileyebilecek diğer XR uygulamaları.
+/// Other XR apps that could affect the benchmark.
 /// </summary>
 public sealed class XrAppsCheck : CheckBase
 {
-    // Bu sayfa, bu denetimin son çalışmasına göre. Düzelt bunu olmadığını varsayıp kapatmıyor:
-    // denetim ile düzelt arasında Link başka bir şey açmış olabilir.
+    // Reflects this check's last run only. The fix does not rely on it and looks the page up again:
+    // Link may have opened something else between the check and the fix.
     private volatile bool _linkPage;
 
     public XrAppsCheck() { }
@@ -66,7 +66,7 @@ public sealed class XrAppsCheck : CheckBase
     /// </summary>
     protected override Task DoFixAsync(CheckContext context, CancellationToken cancellationToken)
     {
-        // Sayfa kalktıysa yapacak iş kalmadı.
+        // If the page has gone, there is nothing left to do.
         if (context.LinkXrPage() is null) return Task.CompletedTask;
         return context.EndLinkXrAsync(cancellationToken);
     }
