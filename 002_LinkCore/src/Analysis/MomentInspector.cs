@@ -14,7 +14,7 @@ public static class MomentInspector
     private const double StartupSeconds = 5;
     private const int TypicalWindow = 10;
 
-    /// Jeden session report + požadovaný čas v sekundách.
+    /// One session report plus the requested time in seconds.
     public static MomentReport Inspect(SessionReport r, double seconds)
         => Inspect(r.Blocks, r.Events, r.Origin, r.StartedUtc, r.PlanKind, seconds);
 
@@ -73,7 +73,7 @@ public static class MomentInspector
         var slamStalls = b.SlamStalls;
         var windowDrops = b.WindowDrops;
 
-        // --- Metriky + odchylka od typického bloku ---------------------------
+        // --- Metrics + deviation from the typical block ---------------------------
         var metrics = new List<MomentMetric>();
         foreach (var def in s_metrics)
         {
@@ -95,8 +95,8 @@ public static class MomentInspector
         foreach (var windowDrop in windowDrops)
             insights.Add(new(FindingSeverity.Critical, L.F("moment.windowDropped", Fmt(windowDrop.ElapsedSeconds, "0.#"))));
 
-        // Odchylka od typického bloku má přednost před obecným "hodnota X je nízká" —
-        // typické je spolehlivější než prahy platné pro každou hru.
+        // A deviation from the typical block takes precedence over a generic "value X is low" —
+        // the typical value is more reliable than thresholds meant for every game.
         var byKey = metrics.ToDictionary(m => m.Key);
 
         if (byKey.TryGetValue("app.app.fps", out var fps) && fps.Notable)
@@ -166,7 +166,7 @@ public static class MomentInspector
         if (b.GarbledLines > 0)
             insights.Add(new(FindingSeverity.Info, L.F("moment.garbled", b.GarbledLines)));
 
-        // Zdravý blok nesmí působit prázdně — lidé by se ptali, jestli je okno rozbité.
+        // A healthy block must not look empty — people would ask whether the window is broken.
         if (!insights.Any(i => i.Severity != FindingSeverity.Info))
             insights.Add(new(FindingSeverity.Info, L.T("moment.normal")));
 
@@ -205,7 +205,7 @@ public static class MomentInspector
     private static IReadOnlyList<MomentInsight> Sorted(List<MomentInsight> list)
         => list.Select((x, i) => (x, i)).OrderBy(p => p.x.Severity).ThenBy(p => p.i).Select(p => p.x).ToList();
 
-    /// Medián až 10 předchozích bloků (u app metrik jen s App FPS > 0); je-li hodnot méně než 3, medián následujících.
+    /// Median of up to 10 preceding blocks (for app metrics only those with App FPS > 0); with fewer than 3 values, the median of the following ones.
     private static double? Typical(IReadOnlyList<RenderLogBlock> blocks, List<Dictionary<string, double>> stats, int idx, MetricDef def)
     {
         // The window walks backwards from the block just before idx. For app metrics, blocks with
@@ -263,7 +263,7 @@ public static class MomentInspector
         return worst.Count == 0 ? null : worst.Max();
     }
 
-    /// Všechny numerické hodnoty bloku jako "sekce.field.sub" -> hodnota.
+    /// All numeric values of a block as "section.field.sub" -> value.
     public static Dictionary<string, double> Stats(RenderLogBlock block)
     {
         var stats = new Dictionary<string, double>(StringComparer.Ordinal);

@@ -59,7 +59,7 @@ public sealed class LiveMonitor
         lock (_gate)
         {
             Directory.CreateDirectory(Dir);
-            // scheletro d'auto-aiuto: se il monitoraggio muore, il recupero lo trova
+            // Skeleton summary, so recovery finds the session if monitoring dies.
             BundleBuilder.WriteJson(Path.Combine(Dir, "summary.json"), new
             {
                 schema = "dorvivia-link-bundle/1", sessionId = Record.SessionId, installId = _settings.InstallId,
@@ -81,7 +81,7 @@ public sealed class LiveMonitor
             _monitor.Poll();
         }
     }
-    /// <summary>Un giro del ciclo: a ogni giro i punti di log; il poll dei device ogni due.</summary>
+    /// <summary>One turn of the loop: the log is pumped every turn, devices are polled every other turn.</summary>
     public void Tick()
     {
         // _tick starts at 0, so the device poll runs on ticks 0, 2, 4 and so on. After Stop, ticks
@@ -117,7 +117,7 @@ public sealed class LiveMonitor
             }
         }
     }
-    /// <summary>Ferma e scrive il bundle come qualunque sessione.</summary>
+    /// <summary>Stops and writes the bundle like any session.</summary>
     public BundleResult Save(RuntimeSnapshot runtime)
     {
         Stop();
@@ -129,7 +129,7 @@ public sealed class LiveMonitor
         // Deletion errors are swallowed; the folder may stay behind.
         lock (_gate) { try { if (Directory.Exists(Dir)) Directory.Delete(Dir, true); } catch { } }
     }
-    /// <summary>Righe di log scritte da 1,5 s prima a 0,5 s dopo 'utc', al massimo 1 MiB.</summary>
+    /// <summary>Log lines written from 1.5 s before to 0.5 s after <paramref name="utc"/>, at most 1 MiB.</summary>
     public IReadOnlyList<string> LogAround(DateTime utc)
     {
         lock (_gate)
@@ -158,7 +158,7 @@ public sealed class LiveMonitor
             catch { return null; }
         }
     }
-    /// <summary>Aggiunge i flag di prestazione come eventi della sessione.</summary>
+    /// <summary>Adds the performance flags as session events.</summary>
     public void AddFlags(IEnumerable<PerfFlag> flags)
     {
         lock (_gate)

@@ -1,6 +1,6 @@
 namespace Link.Core.Benchmark;
 
-/// <summary>App di test ufficiale.</summary>
+/// <summary>An official test app.</summary>
 public sealed record OfficialApp(string Id, string Name, TestAppKind Kind, string BundledDir,
     IReadOnlyList<string> InputNames = null)
 {
