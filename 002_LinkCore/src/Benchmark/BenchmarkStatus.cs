@@ -103,8 +103,8 @@ public sealed record BenchmarkStatus(
 
         // "wl" and "rung" arrive as k/n; a missing key gives (0, 0) and an unparseable half gives
         // 0 for that half only.
-        var (wl, wlCount) = SplitFraction("wl", ref fields);
-        var (rung, rungCount) = SplitFraction("rung", ref fields);
+        var (wl, wlCount) = SplitFraction("wl", fields);
+        var (rung, rungCount) = SplitFraction("rung", fields);
         return new BenchmarkStatus(
             Mode: fields.GetValueOrDefault("mode", ""),
             Stage: fields.GetValueOrDefault("stage", ""),
@@ -114,17 +114,17 @@ public sealed record BenchmarkStatus(
             Rung: rung,
             RungCount: rungCount,
             Load: fields.GetValueOrDefault("load", ""),
-            Fps: GetDoubleOrNull("fps", ref fields),
-            StageSeconds: (int?)GetDoubleOrNull("stageSec", ref fields) ?? 0,
-            Done: (int?)GetDoubleOrNull("done", ref fields) ?? 0,
+            Fps: GetDoubleOrNull("fps", fields),
+            StageSeconds: (int?)GetDoubleOrNull("stageSec", fields) ?? 0,
+            Done: (int?)GetDoubleOrNull("done", fields) ?? 0,
             Unsaved: fields.GetValueOrDefault("unsaved", "no") == "yes",
-            PanelHz: GetDoubleOrNull("panelHz", ref fields),
+            PanelHz: GetDoubleOrNull("panelHz", fields),
             Fields: fields,
             Raw: reply
         );
     }
 
-    static (int Done, int Count) SplitFraction(string key, ref Dictionary<string, string> fields) {
+    static (int Done, int Count) SplitFraction(string key, Dictionary<string, string> fields) {
         if (!fields.TryGetValue(key, out var raw)) return (0, 0);
         var slash = raw.Split('/');
         // TryParse leaves done at 0 on failure, so "x/5" yields (0, 5) rather than rejecting the
@@ -135,7 +135,7 @@ public sealed record BenchmarkStatus(
         return (done, count);
     }
 
-    static double? GetDoubleOrNull(string key, ref Dictionary<string, string> fields) {
+    static double? GetDoubleOrNull(string key, Dictionary<string, string> fields) {
         if (!fields.TryGetValue(key, out var raw)) return null;
         // "-" is the placeholder for a value that does not apply and maps to null rather than a
         // parse failure.

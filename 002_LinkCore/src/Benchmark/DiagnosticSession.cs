@@ -411,7 +411,7 @@ public sealed class DiagnosticSession
         var started = _clock.Elapsed;
         var duration = Plan.Duration;
         // The switch interval is clamped to 20–1800 s regardless of the plan value.
-        var interval = TimeSpan.FromSeconds(Math.Clamp(Plan.SwitchIntervalSeconds, 20, 1800));
+        var interval = TimeSpan.FromSeconds(Math.Clamp(Plan.SwitchIntervalSeconds, TestPlan.MinSwitchIntervalSeconds, TestPlan.MaxSwitchIntervalSeconds));
         int index = 0, failures = 0;
 
         while (true)
@@ -557,7 +557,7 @@ public sealed class DiagnosticSession
             _monitor.Raise(app.IsBenchmark ? "benchmark" : "app", "app.launchFailed",
                 L.F("session.event.appLaunchFailed", app.Name, error), isProblem: true,
                 data: DeviceMonitor.Data(("app", app.Name)));
-            if (attempt >= 3) return Fail("restart", L.F("session.fail.restartFailed", app.Name, attempt));
+            if (attempt >= MaxRestartAttempts) return Fail("restart", L.F("session.fail.restartFailed", app.Name, attempt));
 
             await Task.Delay(3000, ct).ConfigureAwait(false);
         }

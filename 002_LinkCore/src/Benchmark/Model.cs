@@ -119,7 +119,7 @@ public static class TestApps
 
     /// <summary>Is this path the Device Benchmark? (Recognised by its file name.)</summary>
     public static bool IsBenchmarkExe(string path)
-        => Path.GetFileName(path).Equals("Device Benchmark.exe", StringComparison.OrdinalIgnoreCase);
+        => Path.GetFileName(path).Equals(OfficialApps.BenchmarkExeName, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>Register an app by its exe path — no flags to set (identity is the
     /// path). Dedupes by full path.</summary>

@@ -28,7 +28,7 @@ public static class OfficialApps
     public static string BundledAppsDir => Path.Combine(PayloadDir, "apps");
 
     public static OfficialApp Benchmark { get; } = new(
-        "device-benchmark", "Device Benchmark", TestAppKind.DeviceBenchmark,
+        TestApps.BenchmarkId, TestApps.BenchmarkName, TestAppKind.DeviceBenchmark,
         Path.Combine(PayloadDir, "DeviceBenchmark"), new[] { "DeviceBenchmark" });
 
     public static OfficialApp VfxSamples { get; } = new(

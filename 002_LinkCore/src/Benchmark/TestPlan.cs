@@ -94,7 +94,7 @@ public sealed class TestPlan
     /// Kept by the caller alongside ProgramId. It is used only in summaries when the program is not
     /// the benchmark.
     /// </summary>
-    public string ProgramName { get; set; } = "Device Benchmark";
+    public string ProgramName { get; set; } = TestApps.BenchmarkName;
 
     /// <summary>True if THIS program is our own scoring build — the only program whose
     /// internal benchmark loop can score.</summary>

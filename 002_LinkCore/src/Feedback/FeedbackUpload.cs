@@ -41,7 +41,7 @@ public static class FeedbackUpload
         }
 
         var tail = n["diagnostics/".Length..];
-        var name_ = Path.GetFileName(tail);
+        var fileName = Path.GetFileName(tail);
         var ext = Path.GetExtension(tail);
         if (!tail.Contains('/') && ext.Equals(".json", StringComparison.OrdinalIgnoreCase))
         {
@@ -53,13 +53,13 @@ public static class FeedbackUpload
             return 9;
         }
 
-        if (name_.Equals("dorvivia.log", StringComparison.OrdinalIgnoreCase)
-            || name_.Equals("monado.log", StringComparison.OrdinalIgnoreCase))
+        if (fileName.Equals("dorvivia.log", StringComparison.OrdinalIgnoreCase)
+            || fileName.Equals("monado.log", StringComparison.OrdinalIgnoreCase))
         {
             return 1;
         }
 
-        if (name_.Equals("link.log", StringComparison.OrdinalIgnoreCase))
+        if (fileName.Equals("link.log", StringComparison.OrdinalIgnoreCase))
         {
             return 2;
         }
@@ -69,18 +69,18 @@ public static class FeedbackUpload
             return 3;
         }
 
-        if (name_.Equals("webxr-console.log", StringComparison.OrdinalIgnoreCase))
+        if (fileName.Equals("webxr-console.log", StringComparison.OrdinalIgnoreCase))
         {
             return 4;
         }
 
-        if (name_.Equals("dorvivia.prev.log", StringComparison.OrdinalIgnoreCase))
+        if (fileName.Equals("dorvivia.prev.log", StringComparison.OrdinalIgnoreCase))
         {
             return 5;
         }
 
-        if (name_.StartsWith("update-", StringComparison.OrdinalIgnoreCase)
-            || name_.StartsWith("firmware-", StringComparison.OrdinalIgnoreCase))
+        if (fileName.StartsWith("update-", StringComparison.OrdinalIgnoreCase)
+            || fileName.StartsWith("firmware-", StringComparison.OrdinalIgnoreCase))
         {
             return 6;
         }
