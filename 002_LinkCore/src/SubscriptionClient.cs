@@ -29,7 +29,7 @@ public static class SubscriptionClient
                 if (uri.Scheme != "https" || uri.UserInfo.Length > 0) throw new ProfileImportException("Небезопасное перенаправление подписки.");
                 continue;
             }
-            if (!response.IsSuccessStatusCode) throw new ProfileImportException($"Сервер подписки ответил HTTP {(int)response.StatusCode}. Проверьте, что ссылка действующая.");
+            if (!response.IsSuccessStatusCode) throw new ProfileImportException($"Сервер подписки ответил HTTP {status}. Проверьте, что ссылка действующая.");
             // Content-Length may be missing or wrong, so the read loop enforces the cap again.
             if (response.Content.Headers.ContentLength is > 4 * 1024 * 1024) throw new ProfileImportException("Подписка больше 4 МБ.");
             using var stream = await response.Content.ReadAsStreamAsync();

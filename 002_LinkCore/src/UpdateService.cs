@@ -33,7 +33,7 @@ public sealed class UpdateService(int highestAcceptedBuild, Action<int> save) : 
     readonly SynchronizationContext? context = SynchronizationContext.Current;
     readonly CancellationTokenSource stop = new();
     string? installer, sha;
-    int ready;
+    int readyBuild;
 
     public event Action? Changed;
     public UpdateState State { get; private set; }
@@ -86,7 +86,7 @@ public sealed class UpdateService(int highestAcceptedBuild, Action<int> save) : 
             var expected = root.GetProperty("sha256").GetString()!.ToLowerInvariant();
             // Hashed off the UI thread, so a large installer does not freeze the window.
             if (await Task.Run(() => Sha256(file)) != expected) throw new InvalidDataException("SHA-256 обновления не совпадает с подписанным.");
-            (installer, sha, ready) = (file, expected, build);
+            (installer, sha, readyBuild) = (file, expected, build);
             Set(UpdateState.Ready, $"Link {version} загружен, подпись и SHA-256 проверены.");
         }
         catch (Exception error)
@@ -110,7 +110,7 @@ public sealed class UpdateService(int highestAcceptedBuild, Action<int> save) : 
         if (installer == null || Sha256(installer) != sha) throw new IOException("Файл обновления изменён после проверки.");
         // Shell execute lets Windows ask for administrator rights.
         Process.Start(new ProcessStartInfo(installer) { UseShellExecute = true })?.Dispose();
-        save(ready);
+        save(readyBuild);
         return Task.CompletedTask;
     }
 

@@ -293,13 +293,13 @@ public static class SessionAnalyzer
 
 		var restarts = c.Events.Where(e => e.Code == "app.restarted").ToList();
 		// Restarts the runtime asked for are counted apart from the app's own.
-		var unexplained = restarts.Count(e => e.Data is not null && e.Data.TryGetValue("reason", out var r) && r == "runtime");
-		n["appRestarts"] = restarts.Count - unexplained;
-		n["runtimeRestarts"] = unexplained;
+		var runtimeRestarts = restarts.Count(e => e.Data is not null && e.Data.TryGetValue("reason", out var r) && r == "runtime");
+		n["appRestarts"] = restarts.Count - runtimeRestarts;
+		n["runtimeRestarts"] = runtimeRestarts;
 		if (restarts.Count > 0)
 			list.Add(new("crash.restarts", FindingSeverity.Info,
 				L.F("analysis.restarts.title", restarts.Count),
-				L.F("analysis.restarts.detail", restarts.Count - unexplained, unexplained),
+				L.F("analysis.restarts.detail", restarts.Count - runtimeRestarts, runtimeRestarts),
 				null, restarts.Select(c.At).ToList()));
 
 		// App switches and XR client connects, with how long the first frame took afterwards.
@@ -341,7 +341,7 @@ public static class SessionAnalyzer
 
 		// A display loss with no unplug just before or within 10 seconds after it: the glasses
 		// dropped out while the cable stayed connected.
-		var droppedUnplugged = lost.Where(t =>
+		var droppedWhileConnected = lost.Where(t =>
 			!unplugs.Any(u =>
 			{
 				// d is the unplug time minus the loss time. The loss is explained by an unplug
@@ -350,11 +350,11 @@ public static class SessionAnalyzer
 				var d = u - t;
 				return d >= -DisturbBefore && d <= 10;
 			})).ToList();
-		n["displayLostWhileConnected"] = droppedUnplugged.Count;
-		if (droppedUnplugged.Count > 0)
+		n["displayLostWhileConnected"] = droppedWhileConnected.Count;
+		if (droppedWhileConnected.Count > 0)
 			list.Add(new("display.droppedWhileConnected", FindingSeverity.Warning,
-				L.F("analysis.displayDropped.title", droppedUnplugged.Count), null,
-				L.T("analysis.displayDropped.hint"), droppedUnplugged));
+				L.F("analysis.displayDropped.title", droppedWhileConnected.Count), null,
+				L.T("analysis.displayDropped.hint"), droppedWhileConnected));
 
 		if (unplugs.Count == 0) return;
 		// Each recovery (first good frame after the unplug) — measured from the render log, so no
@@ -533,16 +533,16 @@ public static class SessionAnalyzer
 		if (blocks.Count == 0) return;
 		var lateTotal = blocks.Sum(b => b.Block.LateTop ?? 0);
 		var steady = blocks.Where(b => c.IsSteady(b.T)).ToList();
-		var lateFrames = steady.Sum(b => b.Block.LateTop ?? 0);
+		var lateFramesSteady = steady.Sum(b => b.Block.LateTop ?? 0);
 		var framesSteady = steady.Sum(b => b.Block.DrawTop!.Value);
 		n["warpLateFrames"] = lateTotal;
-		n["warpLateFramesSteady"] = lateFrames;
+		n["warpLateFramesSteady"] = lateFramesSteady;
 		// If the only drawn blocks fell outside steady state, there is nothing to compare against,
 		// so no percentage is written.
 		if (framesSteady == 0) return;
 		// Example: 30 late frames out of 1200 drawn is 2.5%, a warning. From 5% on it is critical,
 		// and below 1% there is no finding at all.
-		var pct = 100.0 * lateFrames / framesSteady;
+		var pct = 100.0 * lateFramesSteady / framesSteady;
 		n["warpLatePctSteady"] = Math.Round(pct, 2);
 		if (pct < 1) return;
 
@@ -566,7 +566,7 @@ public static class SessionAnalyzer
 		n["warpLatePresentDelayed"] = attributed.Count;
 		if (slotMedian is { } median) n["warpLateSlotMedian"] = median;
 		// The second number is the late frames that fell outside steady state: total minus steady.
-		var detail = L.F("analysis.warpLate.detail", lateTotal, lateTotal - lateFrames);
+		var detail = L.F("analysis.warpLate.detail", lateTotal, lateTotal - lateFramesSteady);
 		if (lateFramesWithStats.Count > 0)
 			detail = L.Then(detail, L.F("analysis.warpLate.breakdown", lateFramesWithStats.Count, cpuHeavy,
 				Fmt(lateFramesWithStats.Max(w => w.Cpu ?? 0), "0.0"), gpuHeavy));
@@ -579,8 +579,8 @@ public static class SessionAnalyzer
 			: cpuHeavy * 2 >= lateFramesWithStats.Count ? L.T("analysis.warpLate.hintCpu")
 			: gpuHeavy * 2 >= lateFramesWithStats.Count ? L.T("analysis.warpLate.hintGpu") : L.T("analysis.warpLate.hintPacing");
 		var title = slowSlot && slotMedian is not null
-			? L.F("analysis.warpLate.titlePresent", Fmt(pct, "0.0"), Fmt(slotMedian.Value, "0"), lateFrames)
-			: L.F("analysis.warpLate.title", Fmt(pct, "0.0"), lateFrames);
+			? L.F("analysis.warpLate.titlePresent", Fmt(pct, "0.0"), Fmt(slotMedian.Value, "0"), lateFramesSteady)
+			: L.F("analysis.warpLate.title", Fmt(pct, "0.0"), lateFramesSteady);
 		// The three steady blocks with the most late frames, in time order.
 		var moments = steady.OrderByDescending(b => b.Block.LateTop ?? 0).Take(3)
 			.Where(b => b.Block.LateTop is > 0).Select(b => b.T).OrderBy(t => t).ToList();

@@ -32,15 +32,15 @@ public sealed record AnalyticsEndpoints(string? DomesticHost,
             .FirstOrDefault(a => a.Key == MetadataKey)?.Value;
         // The keys come from a single "domestic|overseas" string, for example "abc|def" gives
         // ("abc", "def").
-        var (baked, bakedO) = ParseKeys(meta);
+        var (bakedDomestic, bakedOverseas) = ParseKeys(meta);
 
         // Hosts are always the fixed constants. Only the keys can be overridden, and a non-blank
         // environment value wins over the baked key.
         return new AnalyticsEndpoints(
             DomesticHost:  DefaultDomesticHost,
-            DomesticKey:   Pick(Environment.GetEnvironmentVariable("LIQUID_POSTHOG_KEY_CN"),   baked),
+            DomesticKey:   Pick(Environment.GetEnvironmentVariable("LIQUID_POSTHOG_KEY_CN"),   bakedDomestic),
             OverseasHost:  DefaultOverseasHost,
-            OverseasKey:   Pick(Environment.GetEnvironmentVariable("LIQUID_POSTHOG_KEY_INTL"), bakedO));
+            OverseasKey:   Pick(Environment.GetEnvironmentVariable("LIQUID_POSTHOG_KEY_INTL"), bakedOverseas));
     }
 
     /// <summary>"domestic|overseas" — the two key slots. Missing → (null, null).</summary>

@@ -343,9 +343,9 @@ public sealed class AnalyticsEngine : IDisposable
 
         if (_region is null)
         {
-            var (region, hostName) = await _o.Region.ResolveAsync(stop).ConfigureAwait(false);
+            var (region, reason) = await _o.Region.ResolveAsync(stop).ConfigureAwait(false);
             _region = region;
-            _o.Log($"region {(region == AnalyticsRegion.Domestic ? "domestic" : "overseas")} ({hostName}), instance {_o.Endpoints.For(region).Item1}");
+            _o.Log($"region {(region == AnalyticsRegion.Domestic ? "domestic" : "overseas")} ({reason}), instance {_o.Endpoints.For(region).host}");
         }
         // Events queued before the region was known carry a null Region, so they are stamped here
         // before the per-region filters run.

@@ -77,10 +77,10 @@ public sealed class AnalyticsQueue
             _items.Sort(static (a, b) => a.TimestampUtc.CompareTo(b.TimestampUtc));
             // The load cap is the smaller of DiskCap and the memory cap, never below 1; with the
             // defaults, min(2000, 1000) = 1000.
-            var diskCap = Math.Min(DiskCap, Math.Max(_memoryCap, 1));
-            if (_items.Count > diskCap)
+            var loadCap = Math.Min(DiskCap, Math.Max(_memoryCap, 1));
+            if (_items.Count > loadCap)
             {
-                DropOldest(_items.Count - diskCap);
+                DropOldest(_items.Count - loadCap);
             }
             // Compact on load so it doesn't grow without bound across runs.
             Rewrite();
