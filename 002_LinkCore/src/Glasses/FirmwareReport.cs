@@ -55,7 +55,7 @@ public static class FirmwareReport
             ["mode"] = FirmwarePackage.IsBootPid(e.Pid) ? "boot" : "app",
             ["productId"] = e.Pid,
             ["productName"] = ProductName,
-            ["vendorId"] = 13770,
+            ["vendorId"] = GlassesCatalog.DorviviaVendorId,
             ["sn"] = "",
             ["psn"] = "",
             ["fwVersion"] = e.From ?? "",

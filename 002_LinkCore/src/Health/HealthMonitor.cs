@@ -83,11 +83,12 @@ public sealed class HealthMonitor : IDisposable
     private readonly object _raise = new();
     private ServiceLogTail? _tail;
     private Timer? _timer;
+    /// <summary>1 while a tick is reading devices and processes, so an overlapping tick skips the read.</summary>
+    private int _reading;
     /// <summary>
     /// Counts ticks so that USB and the monitor are read only on even ticks, unless the read is
     /// forced.
     /// </summary>
-    private int _reading;
     private int _tick;
     private int _serviceCount;
     private bool _servicesRead;
@@ -119,7 +120,7 @@ public sealed class HealthMonitor : IDisposable
     /// <summary>The apps seen in XR at the last tick, by run and client, so the next tick can tell which left and which arrived.</summary>
     private Dictionary<(int, int), string> _xrApps = [];
     /// <summary>What kind of client each client and PID pair is, so each process is looked up once.</summary>
-    private readonly Dictionary<(int, int), (ClientKind Kind, string? AppName)> _kinds = [];
+    private readonly Dictionary<(int, int), (ClientKind Kind, string? Exe)> _kinds = [];
 
     public HealthMonitor(IDeviceHost host, string? logPath = null, Func<DateTime>? clock = null, Action<string, string>? hubLog = null)
     {
@@ -180,7 +181,7 @@ public sealed class HealthMonitor : IDisposable
 
     /// <summary>
     /// The runtime has just started. The hub reacts to this rather than to a
-    /// poll, so a restart shows as such within a second or two (#3).
+    /// poll, so a restart shows as such within a second or two.
     /// </summary>
     public event Action? RuntimeStarted;
 
@@ -201,7 +202,7 @@ public sealed class HealthMonitor : IDisposable
     /// <summary>
     /// Starts reading the Runtime's log right away, so the events since the
     /// current run of it began are available immediately, without waiting for
-    /// the timer's first tick (#7).
+    /// the timer's first tick.
     /// </summary>
     public void StartManual() { lock (_gate) Backfill(); }
 
@@ -297,7 +298,7 @@ public sealed class HealthMonitor : IDisposable
                 // the run began in the previous file or the log holds none.
                 var offset = RunStartBefore(fs, fs.Length);
                 // The current file can begin part-way through a run that started in
-                // the previous file, so that one is replayed first (#8).
+                // the previous file, so that one is replayed first.
                 var prev = Path.ChangeExtension(_logPath, ".prev.log");
                 if (offset < 0 && File.Exists(prev))
                 {
@@ -412,7 +413,7 @@ public sealed class HealthMonitor : IDisposable
             try
             {
                 // The USB tree and the monitor's state are read every other second
-                // unless forced (#18).
+                // unless forced.
                 if (readUsb && (force || _tick++ % 2 == 0 || !_usbRead))
                 {
                     usb = _host.GetUsbDevices();
@@ -501,12 +502,12 @@ public sealed class HealthMonitor : IDisposable
             if (RuntimeEvent is not null)
                 if (_runtimeEvents.Step(line) is { } extra)
                     (_runtimePending ??= []).AddRange(extra);
-            // The Runtime asked a browser's XR process to leave (#24, #36).
+            // The Runtime asked a browser's XR process to leave.
             var leave = RuntimeLogState.AskedToLeaveRx.Match(line);
             if (leave.Success)
                 EndBrowserXrProcess(int.Parse(leave.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture),
                     "glasses gone", "the runtime asked it to leave", "the runtime refuses the browser's XR until it exits");
-            // The GPU went away: every process that drew on it goes (#36).
+            // The GPU went away: every process that drew on it goes.
             if (RuntimeLogState.GpuGoneRx.IsMatch(line))
             {
                 // ToList copies the pids first, because EndBrowserXrProcess may be reached while
@@ -515,7 +516,7 @@ public sealed class HealthMonitor : IDisposable
                     EndBrowserXrProcess(p, "GPU device gone", "the runtime restarts", "pages cannot enter XR until it exits");
             }
             // The process still holding XR is the one from before this runtime, which
-            // connected once and will not reconnect (#29): ending it is what makes a
+            // connected once and will not reconnect: ending it is what makes a
             // page connect to the new runtime.
             if (RuntimeLogState.RuntimeUpRx.IsMatch(line))
             {
@@ -556,7 +557,7 @@ public sealed class HealthMonitor : IDisposable
         if (services is not null)
         {
             _servicesRead = true;
-            // The service going from running to none is when it stopped (#26).
+            // The service going from running to none is when it stopped.
             if (services.Count == 0 && _serviceCount > 0) _serviceGoneAt = now;
             _serviceCount = services.Count;
             _countBeforeRun = changedRun;
@@ -564,7 +565,7 @@ public sealed class HealthMonitor : IDisposable
             // cleared when none are running.
             _serviceSeenAt = services.Count > 0 ? (_serviceSeenAt ?? now) : null;
             // Two instances of the service both hold the device and keep restarting
-            // each other (#19).
+            // each other.
             _duplicateSince = services.Count > 1 ? (_duplicateSince ?? now) : null;
         }
         else if (changedRun)
@@ -616,7 +617,7 @@ public sealed class HealthMonitor : IDisposable
             // A zero count taken in the same tick as a new run is not trusted as a crash or a
             // stop.
             if (_countBeforeRun) return M("starting", HealthLevel.Info);
-            // A run that neither exited nor was stopped, and is gone (#2).
+            // A run that neither exited nor was stopped, and is gone.
             if (_log.Run && !_log.Exited && !_log.IdleExit && !_log.StopRequested && !_log.DisplayGone)
                 return M("service-crashed", HealthLevel.Error, HealthRepair.RestartRuntime);
             // Within RestartGrace (10 s) of the service vanishing, this shows as starting, for a
@@ -633,7 +634,7 @@ public sealed class HealthMonitor : IDisposable
 
         // One service process, but its current run of the driver log has not
         // begun: the duplicate-instance loop puts several runs in one file, so
-        // the last start line matters, not the first (#19).
+        // the last start line matters, not the first.
         if (!_log.Run || _log.Exited || _log.IdleExit) return M("starting", HealthLevel.Info);
         // The driver's own report that the display is gone.
         if (_log.DisplayGone) return M("reconnecting", HealthLevel.Info);
@@ -699,7 +700,7 @@ public sealed class HealthMonitor : IDisposable
     /// <summary>
     /// One distinct app entering XR or leaving it, so the hub can say so in the
     /// diagnostic log: a lingering page was otherwise only visible through
-    /// counting clients and runtime starts by hand (#41).
+    /// counting clients and runtime starts by hand.
     /// </summary>
     public event Action<XrAppEvent>? XrApp;
 
@@ -721,7 +722,7 @@ public sealed class HealthMonitor : IDisposable
     private List<XrAppEvent>? TrackXrApps()
     {
         if (XrApp is null) return null;
-        var now = new Dictionary<(int, int), string>();
+        var current = new Dictionary<(int, int), string>();
         foreach (var (id, name) in _log.Clients)
         {
             // Clients without a process id are left out. They come back as arrivals once the log
@@ -731,7 +732,7 @@ public sealed class HealthMonitor : IDisposable
             if (kind is ClientKind.LinkStandby or ClientKind.LinkWebXr) continue; // the hub's own sessions
             // The key includes the run, so the same client id in a new run counts as a new app:
             // the old one leaves and the new one arrives.
-            now[(_log.Runs, id)] = kind switch
+            current[(_log.Runs, id)] = kind switch
             {
                 ClientKind.Chrome => "chrome",
                 ClientKind.Edge => "edge",
@@ -741,10 +742,10 @@ public sealed class HealthMonitor : IDisposable
         }
         List<XrAppEvent>? events = null;
         foreach (var (key, app) in _xrApps)
-            if (!now.ContainsKey(key)) (events ??= []).Add(new XrAppEvent(false, app, ExternalXrEndCause(key.Item1) ?? "app"));
-        foreach (var (key, app) in now)
+            if (!current.ContainsKey(key)) (events ??= []).Add(new XrAppEvent(false, app, ExternalXrEndCause(key.Item1) ?? "app"));
+        foreach (var (key, app) in current)
             if (!_xrApps.ContainsKey(key)) (events ??= []).Add(new XrAppEvent(true, app, null));
-        _xrApps = now;
+        _xrApps = current;
         return events;
     }
 
@@ -763,7 +764,7 @@ public sealed class HealthMonitor : IDisposable
         return n.Length == 0 ? "unknown" : n[..Math.Min(n.Length, 40)];
     }
 
-    /// <summary>Events read from the runtime's log since the last tick (#25).</summary>
+    /// <summary>Events read from the runtime's log since the last tick.</summary>
     private List<RuntimeLogEvents.Event>? _runtimePending;
     public event Action<RuntimeLogEvents.Event>? RuntimeEvent;
 
@@ -856,11 +857,11 @@ public sealed class HealthMonitor : IDisposable
     /// <summary>
     /// What a client is called, as the user is meant to read it.
     /// </summary>
-    private static string DisplayName((ClientKind Kind, string? AppName) c, string appName) =>
+    private static string DisplayName((ClientKind Kind, string? Exe) c, string appName) =>
         c.Kind switch
         {
             // The executable, not the window title: a document's name is not the application's.
-            ClientKind.App when c.AppName is { } exe
+            ClientKind.App when c.Exe is { } exe
                 && !string.Equals(appName.Replace(" ", ""), Path.GetFileNameWithoutExtension(exe).Replace(" ", ""), StringComparison.OrdinalIgnoreCase)
                 => L.F("health.client.withExe", appName, exe),
             _ => KindName(c.Kind, appName),
@@ -878,7 +879,7 @@ public sealed class HealthMonitor : IDisposable
         };
 
     /// <summary>Whether the client is one of the hub's own.</summary>
-    private static bool IsOurs((ClientKind Kind, string? AppName) c) =>
+    private static bool IsOurs((ClientKind Kind, string? Exe) c) =>
         c.Kind is ClientKind.LinkStandby or ClientKind.LinkWebXr;
 
     /// <summary>The later of two times, either of which may be missing.</summary>
@@ -922,7 +923,7 @@ public sealed class HealthMonitor : IDisposable
             : $"{what}: could not end the browser's XR process {pid}; {ifStuck}");
     }
 
-    private (ClientKind Kind, string? AppName) KindOf(int id, string appName)
+    private (ClientKind Kind, string? Exe) KindOf(int id, string appName)
     {
         // The hub's own standby window, by its title.
         if (appName.Contains("DORVIVIA Liquid", StringComparison.OrdinalIgnoreCase)

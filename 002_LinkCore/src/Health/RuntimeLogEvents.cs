@@ -165,7 +165,7 @@ public sealed class RuntimeLogEvents
             // The third element is the mode inferred from the width before the switch. A switch
             // away from a wide panel is expected to end in "regular", and one away from a narrow
             // panel in "xr".
-            if (_switch is var (_, inFlight, startedWidth))
+            if (_switch is var (_, inFlight, _))
             {
                 // Re-issuing the request we are already waiting on is the runtime
                 // re-asking, not a new switch; a different mode supersedes it.

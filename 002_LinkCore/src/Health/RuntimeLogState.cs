@@ -706,10 +706,10 @@ namespace Link.Core.Health
             var fg = ForegroundRx.Match(line);
             if (fg.Success)
             {
-                int pid = int.Parse(fg.Groups[1].Value, CultureInfo.InvariantCulture);
+                int client = int.Parse(fg.Groups[1].Value, CultureInfo.InvariantCulture);
                 // Zero and negative values both mean no session holds the front. A line without
                 // "foreground=" leaves the last value in place.
-                Foreground = pid > 0 ? pid : null;
+                Foreground = client > 0 ? client : null;
             }
         }
 

@@ -60,7 +60,7 @@ public sealed class RuntimeWerWatcher {
       foreach (var (at, e) in due) {
         var near = TdrNear(at);
         // is_tdr is left unset when the System log cannot be read, which is different from false.
-        if (near.HasValue) e.Props["is_tdr"] = (bool)near.Value;
+        if (near.HasValue) e.Props["is_tdr"] = near.Value;
         (events ??= new()).Add(e);
       }
       // ClientCrashes is lazy, so _since only advances when this loop enumerates it.

@@ -53,10 +53,10 @@ public sealed class DeviceMonitor
     private readonly object _usbLock = new();
     private readonly List<UsbChange> _usbChanges = new();
 
-    /// <summary>A USB notification: buffered for <see cref="Poll"/> to merge as blips. Only VID 13770 with a known glasses PID is kept.</summary>
+    /// <summary>A USB notification: buffered for <see cref="Poll"/> to merge as blips. Only the DORVIVIA VID with a known glasses PID is kept.</summary>
     public void UsbChanged(UsbChange change)
     {
-        if (change.Vid != 13770 || !GlassesCatalog.IsKnownGlassesPid(change.Pid)) return;
+        if (change.Vid != GlassesCatalog.DorviviaVendorId || !GlassesCatalog.IsKnownGlassesPid(change.Pid)) return;
         // The lock pairs with the swap-and-clear in UsbBlips, so each notification lands in
         // exactly one drain.
         lock (_usbLock) _usbChanges.Add(change);
@@ -344,16 +344,16 @@ public sealed class DeviceMonitor
     public static List<SessionEvent> MergeModeSwitches(IReadOnlyList<SessionEvent> events)
     {
         // Sorts into a new list, so the caller's list is left unchanged.
-        var cast = events.OrderBy(e => e.EpochMs).ToList();
-        for (var i = 0; i < cast.Count; i++)
+        var sorted = events.OrderBy(e => e.EpochMs).ToList();
+        for (var i = 0; i < sorted.Count; i++)
         {
-            var lost = cast[i];
+            var lost = sorted[i];
             if (lost.Code != "glasses.display.lost" || !TryMode(lost, "mode", out var fromMode)) continue;
             // Only the next display or unplug event is considered. Another loss or an unplug
             // coming first stops this loss from merging.
-            var ai = cast.FindIndex(i + 1, e => e.Code is "glasses.display.appeared" or "glasses.display.lost" or "glasses.usb.unplugged");
-            if (ai < 0 || cast[ai].Code != "glasses.display.appeared") continue;
-            var back = cast[ai];
+            var ai = sorted.FindIndex(i + 1, e => e.Code is "glasses.display.appeared" or "glasses.display.lost" or "glasses.usb.unplugged");
+            if (ai < 0 || sorted[ai].Code != "glasses.display.appeared") continue;
+            var back = sorted[ai];
             // Whole milliseconds to seconds. For example, a loss at 1000 and an appearance at 7500
             // give 6.5 seconds.
             var seconds = (back.EpochMs - lost.EpochMs) / 1000.0;
@@ -361,15 +361,15 @@ public sealed class DeviceMonitor
             if (!TryMode(back, "mode", out var toMode) || toMode == fromMode) continue;
             // Any USB unplug or replug from 3 seconds before the loss up to the appearance vetoes
             // the merge, since the display change may then be a real disconnect.
-            if (cast.Any(e => e.Code is "glasses.usb.unplugged" or "glasses.usb.replugged" && e.EpochMs >= lost.EpochMs - 3000 && e.EpochMs <= back.EpochMs)) continue;
+            if (sorted.Any(e => e.Code is "glasses.usb.unplugged" or "glasses.usb.replugged" && e.EpochMs >= lost.EpochMs - 3000 && e.EpochMs <= back.EpochMs)) continue;
             // The merged event takes the appearance's time. Removing the loss and stepping i back
             // revisits the element that shifted into its slot.
-            cast[ai] = new SessionEvent(back.EpochMs, "glasses.display", ModeSwitchText(fromMode, Hz(lost), toMode, Hz(back), seconds),
+            sorted[ai] = new SessionEvent(back.EpochMs, "glasses.display", ModeSwitchText(fromMode, Hz(lost), toMode, Hz(back), seconds),
                 IsProblem: false, "glasses.display.modeChanged", ModeSwitchData(fromMode, Hz(lost), toMode, Hz(back), seconds));
-            cast.RemoveAt(i);
+            sorted.RemoveAt(i);
             i--;
         }
-        return cast;
+        return sorted;
 
         // A missing or non-integer hz gives null, and the mode text then shows the mode alone.
         static int? Hz(SessionEvent e) => e.Data != null && e.Data.TryGetValue("hz", out var hz) && int.TryParse(hz, out var n) ? n : null;
