@@ -46,7 +46,7 @@ public sealed record BenchmarkStatus(
     /// "benchmark in progress" signal. (Name predates §4.7; it is no longer merely
     /// "RESULT not printed".)</summary>
     bool Unsaved,
-    /// <summary>Refresh-rate hint reported by the device, null if unknown (pre-#104 device).</summary>
+    /// <summary>Refresh-rate hint reported by the device, null if unknown (older device).</summary>
     double? PanelHz,
     /// <summary>Any extra <c>key=value</c> pairs not covered by the structured fields
     /// above, kept verbatim so the UI can surface them without a re-parse.</summary>

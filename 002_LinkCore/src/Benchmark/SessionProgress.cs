@@ -60,10 +60,10 @@ public sealed record SessionProgress(
     IReadOnlyList<SessionEvent> Events,
     /// <summary>Other XR apps/background services active at run END (before→after diff of
     /// topTasks package names + X-prefixed <c>dumpsys activity services</c> owners, the quietest
-    /// reading — see benchmark_tooling_shared.md §5.10a / the issue #86 diff). Ever-increasing
+    /// reading — see benchmark_tooling_shared.md §5.10a). Ever-increasing
     /// only — a package that exits mid-run is NOT listed; that attribution lives on the
     /// device's own TASK-EXIT line. Null until the post-run inspection completes (and for
-    /// benchmark versions that never preserve the pair, pre-issue-#86).</summary>
+    /// benchmark versions that never preserve the pair).</summary>
     IReadOnlyList<string>? XrApps = null,
     /// <summary>The <b>live sustained frame rate</b> of the benchmark's stage scene — its
     /// <c>PresentFPS</c>, read <i>separately</i> from the Status rung/load line. Null until the
