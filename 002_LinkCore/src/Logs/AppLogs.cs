@@ -7,7 +7,7 @@ using System.Text.RegularExpressions;
 
 namespace Link.Core.Logs;
 
-/// <param name="Company">LocalLow の 1 階層目（既定では会社名のフォルダー）。</param>
+/// <param name="Company">The first folder level under LocalLow (by default the company-name folder).</param>
 public sealed record RecentUnityLog(string Company, string Product, string LogPath, string? ExeName)
 {
     public string Name => Company + " - " + Product;
@@ -59,7 +59,7 @@ public static class AppLogs
         }
         catch
         {
-            // LocalLow が無い・特権が無い場合は空として扱う
+            // A missing LocalLow or missing access rights count as empty.
         }
 
         return items;
@@ -80,9 +80,9 @@ public static class AppLogs
     }
 
     /// <summary>
-    /// Player.log の先頭付近に出る `&lt;名前&gt;_Data` フォルダーのパスから EXE 名を逆引きする。
-    /// 共有読み取りで開くので、Unity 本体がログを掴んだままでも読める。
-    /// 先頭 5 行を眺め、最初に見つかった Data パスを採る。
+    /// Works the EXE name back from the `&lt;name&gt;_Data` folder path printed near the top of Player.log.
+    /// The log is opened for shared reading, so it can be read while Unity itself still holds it.
+    /// The first 5 lines are scanned and the first Data path found is taken.
     /// </summary>
     private static readonly Regex s_dataDir = new(@"[/\\]([^/\\]+)_Data[/\\]", RegexOptions.Compiled);
 
@@ -114,15 +114,15 @@ public static class AppLogs
         }
         catch
         {
-            // 取れなくても一覧は出す
+            // The list is still shown when the name cannot be read.
         }
 
         return null;
     }
 
     /// <summary>
-    /// WebXR ホストのコンソールログ。Link のデータ根（LinkPaths.LinkDataDir）配下に
-    /// あればそれを、無ければ %APPDATA% 側の経路を返す。
+    /// The WebXR host's console log: the one under Link's data root (LinkPaths.LinkDataDir) when it exists,
+    /// otherwise the path under %APPDATA%.
     /// </summary>
     public static string WebXrConsoleLog
     {
@@ -142,7 +142,7 @@ public static class AppLogs
     }
 
     /// <summary>
-    /// ローテーションで押し出された一代前のコンソールログ。
+    /// The previous console log, pushed out by rotation.
     /// </summary>
     public static string WebXrConsolePrevious
     {
@@ -154,8 +154,8 @@ public static class AppLogs
     }
 
     /// <summary>
-    /// 行頭の時刻だけを見て、取得起点以降のものを返す。
-    /// 時刻を持たない継続行は直前の判定を引き継ぐ。
+    /// Returns the lines from the start time on, judged only by the time at the start of each line.
+    /// Continuation lines without a time follow the decision for the line before them.
     /// </summary>
     public static IEnumerable<string> WebXrLinesSince(IEnumerable<string> lines, DateTime fromUtc)
     {
@@ -185,11 +185,11 @@ public static class AppLogs
 }
 
 /// <summary>
-/// OutputDebugString の出力を受け取る耳。
+/// Listens for OutputDebugString output.
 ///
-/// デバッガーが接続していないとき、OutputDebugString はシステム共有の DBWIN_BUFFER へ書き込まれる。
-/// ここでは名前付きのイベントとマッピングを作り、マッピングを参照専用（FILE_MAP_READ）で
-/// 眺めて、送り元 PID 付きでメッセージを受け取る。
+/// When no debugger is attached, OutputDebugString writes to the system-wide shared DBWIN_BUFFER.
+/// This creates the named events and the mapping, maps the view read-only (FILE_MAP_READ)
+/// and receives each message with the sender's PID.
 /// </summary>
 [SupportedOSPlatform("windows")]
 public sealed class DebugOutputListener : IDisposable
@@ -227,7 +227,7 @@ public sealed class DebugOutputListener : IDisposable
     [DllImport("kernel32.dll", EntryPoint = "CloseHandle")]
     private static extern bool CloseHandle(IntPtr handle);
 
-    /// <summary>送り元 PID とメッセージで 1 件ごとに届く。</summary>
+    /// <summary>Raised once per message, with the sender's PID and the message.</summary>
     public event Action<int, string>? Received;
 
     public static DebugOutputListener? TryStart()
@@ -244,7 +244,7 @@ public sealed class DebugOutputListener : IDisposable
         // between the two, so the handle is released and nothing starts.
         if (Marshal.GetLastWin32Error() == ErrorAlreadyExists)
         {
-            // 既に別の受け手がいるので触らない
+            // Another receiver is already there, so leave it alone.
             CloseHandle(bufferReady);
             return null;
         }
@@ -289,18 +289,18 @@ public sealed class DebugOutputListener : IDisposable
         {
             // Writers wait on DBWIN_BUFFER_READY before filling the shared buffer. It has to be
             // signalled before every wait, or no further message arrives.
-            SetEvent(_bufferReady);                 // 次を書いてよい合図
+            SetEvent(_bufferReady);                 // signal that the next message may be written
             // 0 is WAIT_OBJECT_0. The 500 ms timeout lets the loop see _stop again, and _stop is
             // checked after a wake too, because Dispose signals _dataReady only to end the loop.
             if (WaitForSingleObject(_dataReady, 500) != 0 || _stop)
             {
-                continue;                            // タイムアウト（届いていなければ届いていないだけ）
+                continue;                            // timeout: nothing arrived, which is fine
             }
 
             int pid = Marshal.ReadInt32(_view);
             Marshal.Copy(_view + 4, buffer, 0, buffer.Length);
             // If there is no NUL, the whole 4092 bytes are decoded.
-            int nul = Array.IndexOf(buffer, (byte)0);   // NUL まで
+            int nul = Array.IndexOf(buffer, (byte)0);   // up to the NUL
             string message = Encoding.UTF8.GetString(buffer, 0, nul < 0 ? buffer.Length : nul);
 
             try
@@ -321,8 +321,8 @@ public sealed class DebugOutputListener : IDisposable
         MapViewOfFile(mapping, access, offsetHigh, offsetLow, (nuint)bytes);
 
     /// <summary>
-    /// 1 メッセージを行に割り、ログレベル接頭辞で始まる行か [RENDER_LOG] を含む行だけを返す。
-    /// ANSI の色指定は取り除く。
+    /// Splits one message into lines and returns only those starting with a log-level prefix or containing [RENDER_LOG].
+    /// ANSI colour codes are removed.
     /// </summary>
     private static readonly Regex s_runtimeLine = new(
         @"^\s*(TRACE|DEBUG|INFO|WARN|ERROR) \[|\[RENDER_LOG\]",

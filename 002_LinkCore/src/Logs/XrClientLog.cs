@@ -28,7 +28,7 @@ public sealed class XrClientLog
     /// A snapshot copy ordered by client id, so later feeding does not change it.
     /// </summary>
     public IReadOnlyList<(int Id, string Name, int? Pid)> Connected =>
-        _clients.OrderBy(kv => kv.Key).Select(kv => (kv.Key, kv.Value.Item1, kv.Value.Item2)).ToList();
+        _clients.OrderBy(kv => kv.Key).Select(kv => (kv.Key, kv.Value.Name, kv.Value.Pid)).ToList();
 
     private static readonly Regex s_connected = new(@"\[client_connected\]\s*Client (\d+) connected", RegexOptions.Compiled);
     private static readonly Regex s_disconnected = new(@"\[client_disconnected\]\s*Client (\d+) disconnected", RegexOptions.Compiled);
@@ -58,7 +58,7 @@ public sealed class XrClientLog
     private int? _lastConnectedId;
     private DateTime _descAt;
     private int? _servicePid;
-    private (string reason, int? idleMs)? _exitReason;
+    private (string reason, int? idleSeconds)? _exitReason;
     private string? _gpuName = null;
     private string? _missingExtension = null;
 
@@ -131,10 +131,10 @@ public sealed class XrClientLog
         {
             // With no idle or stop line seen since the last exit or banner, the reason is plain
             // "exit".
-            var (reason, idleMs) = _exitReason ?? ("exit", null);
+            var (reason, idleSeconds) = _exitReason ?? ("exit", null);
             // Keyed by the banner's pid, or -1 when the banner had none. A later exit for the same
             // key replaces the earlier one.
-            _exits[_servicePid ?? -1] = new(reason, idleMs);
+            _exits[_servicePid ?? -1] = new(reason, idleSeconds);
             _exitReason = null;
             return;
         }
@@ -146,7 +146,7 @@ public sealed class XrClientLog
         {
             // Keep a small window of the service's complaints: a bad setup gets told about
             // several lines before the XR call actually fails.
-            var evidence = _recentProblems.TakeLast(3).Append(Clip(line)).ToList();
+            var evidence = _recentProblems.TakeLast(EvidenceLines).Append(Clip(line)).ToList();
             int? code = failed.Groups[1].Success && int.TryParse(failed.Groups[1].Value, out var c) ? c : null;
             var failure = new XrSessionFailure(code,
                 _recentProblems.Any(l => l.Contains(FirmwareWarningText, StringComparison.Ordinal)),

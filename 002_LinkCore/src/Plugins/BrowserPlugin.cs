@@ -58,7 +58,7 @@ public static class WebspaceUpdates
         // kept.
         if (bundled is null || !Directory.Exists(dir)) return 0;
         int removed = 0;
-        foreach (string zip in Directory.EnumerateFiles(dir, "dorvivia-webxr-browser-plugin*.zip"))
+        foreach (string zip in Directory.EnumerateFiles(dir, WebspacePlugin.PackagePrefix + "*.zip"))
         {
             var pkg = WebspacePlugin.ReadPackage(zip);
             // A package whose version cannot be read counts as removable, the same as one whose

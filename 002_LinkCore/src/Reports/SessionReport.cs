@@ -147,7 +147,7 @@ public sealed class SessionReport
         var sessionKnown = doc is not null;
         var id           = sessionKnown ? JsonRead.Str(s, "sessionId") ?? Path.GetFileName(dir) : Path.GetFileName(dir);
 
-        var blocks   = ReadRenderLogData(Path.Combine(dir, "renderlog.txt"));
+        var renderLog    = ReadRenderLogData(Path.Combine(dir, "renderlog.txt"));
 
         var allEvents    = ReadEvents(Path.Combine(dir, "events.jsonl"));
         // Mode switches are merged before the runtime sessions are counted, so the failure and
@@ -271,20 +271,20 @@ public sealed class SessionReport
             Os           = d is { } d2 ? JsonRead.Str(d2, "os") : null,
             Cpu          = d is { } d3 ? JsonRead.Str(d3, "cpu") : null,
             Gpu          = gpu,
-            Blocks       = blocks.Blocks,
+            Blocks       = renderLog.Blocks,
             Events       = events,
             Benchmarks   = benchmarks,
             DeviceFacts  = d is { } d4 ? JsonRead.Flatten(d4, "", 400) : Array.Empty<KeyValuePair<string, string>>(),
             RuntimeFacts = rt is { } r4 ? JsonRead.Flatten(r4, "", 400) : Array.Empty<KeyValuePair<string, string>>(),
             CheckFacts   = checks,
             Files        = files,
-            Kpis         = ComputeKpis(blocks.Blocks, events),
+            Kpis         = ComputeKpis(renderLog.Blocks, events),
             FailedStep   = sessionKnown ? JsonRead.Str(s, "failedStep") : null,
-            WarpLates    = blocks.WarpLates,
-            SlamStalls   = blocks.SlamStalls,
-            WindowDrops  = blocks.WindowDrops,
-            WarpDrops    = blocks.WarpDrops,
-            CompositorBanner = blocks.CompositorBanner,
+            WarpLates    = renderLog.WarpLates,
+            SlamStalls   = renderLog.SlamStalls,
+            WindowDrops  = renderLog.WindowDrops,
+            WarpDrops    = renderLog.WarpDrops,
+            CompositorBanner = renderLog.CompositorBanner,
             SessionFailures  = sessionFailures,
             SessionStarts    = sessionStarts,
             Displays     = displays,
@@ -387,12 +387,11 @@ public sealed class SessionReport
                 if (sp > 0 && long.TryParse(raw.AsSpan(0, sp), out long tMs))
                 {
                     string rest = raw[(sp + 1)..];
-                    const string Prefix = "⚠\uFE0F ";
                     const string Legacy = "[RENDER_LOG] ";
                     // The tag goes after the warning sign, not before it, so the parser still sees
                     // the warning sign first.
-                    string message = rest.StartsWith(Prefix, StringComparison.Ordinal)
-                        ? Prefix + Legacy + rest[Prefix.Length..]
+                    string message = rest.StartsWith(RenderLogParser.WarnMark, StringComparison.Ordinal)
+                        ? RenderLogParser.WarnMark + Legacy + rest[RenderLogParser.WarnMark.Length..]
                         : Legacy + rest;
                     parser.FeedLine(message, DateTimeOffset.FromUnixTimeMilliseconds(tMs).UtcDateTime);
                 }
@@ -439,11 +438,11 @@ public sealed class SessionReport
         // reported.
         if (blocks.Count == 0) return new SessionKpis(0, null, null, null, null, null, null, null, null, null, problems);
         var fps   = blocks.Where(b => b.AppFps is > 0).Select(b => (double)b.AppFps!.Value).OrderBy(v => v).ToList();
-        double? pct = fps.Count > 0 ? fps.Average() : null;
+        double? fpsAvg = fps.Count > 0 ? fps.Average() : null;
         // fps is sorted ascending, so this takes the value at index floor((n-1)*0.05), a low-end
         // sample rather than the minimum. With 101 samples that is index 5; with a single sample
         // it is index 0, the only value.
-        double? lp1 = fps.Count > 0 ? fps[(int)Math.Floor((fps.Count - 1) * 0.05)] : null;
+        double? fpsLow5 = fps.Count > 0 ? fps[(int)Math.Floor((fps.Count - 1) * 0.05)] : null;
 
         var att = blocks.Where(b => b.OnTime is not null && b.DrawTop is > 0).ToList();
         // This is a percentage of summed counts, not an average of per-block ratios, so busy
@@ -459,7 +458,7 @@ public sealed class SessionReport
         // Cost is averaged only over blocks where the app was actually producing frames, so idle
         // blocks don't pull the mean down.
         var cost = blocks.Where(b => b.AppCostAvg is not null && b.AppFps is > 0).Select(b => b.AppCostAvg!.Value).ToList();
-        return new SessionKpis(blocks.Count, pct, lp1, pass, drops, minutes > 0 ? drops / minutes : null,
+        return new SessionKpis(blocks.Count, fpsAvg, fpsLow5, pass, drops, minutes > 0 ? drops / minutes : null,
             late, minutes > 0 ? late / minutes : null, m2p.Count > 0 ? m2p.Average() : null,
             cost.Count > 0 ? cost.Average() : null, problems);
     }
