@@ -151,7 +151,7 @@ namespace Link.Core.Glasses
             bool force, CancellationToken ct)
         {
             // A boot-mode pid uses the catalog of the pid above it, so the cache file and the
-            // request both use that number, e.g. a boot pid 0x1000 reads list-1001.json.
+            // request both use that number, e.g. a boot pid 0x1100 reads list-1101.json.
             var catalogPid = FirmwarePackage.IsBootPid(pid) ? pid + 1 : pid;
             var file = Path.Combine(_cacheDir, $"list-{catalogPid:x4}.json");
             var cached = ReadCache(file);
@@ -384,10 +384,10 @@ namespace Link.Core.Glasses
                 try
                 {
                     var date = _clock().ToString("R", CultureInfo.InvariantCulture);
-                    using var req = new HttpRequestMessage(HttpMethod.Post, "https://" + host + "/api/v1/alog");
+                    using var req = new HttpRequestMessage(HttpMethod.Post, "https://" + host + FirmwareReport.Path);
                     req.Content = new ByteArrayContent(body);
                     req.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
-                    req.Headers.TryAddWithoutValidation("Authorization", "DORVIVIA " + ak + " " + Sign(sk, "POST", "/api/v1/alog", body, date));
+                    req.Headers.TryAddWithoutValidation("Authorization", "DORVIVIA " + ak + " " + Sign(sk, "POST", FirmwareReport.Path, body, date));
                     req.Headers.TryAddWithoutValidation("Web-Date", date);
                     req.Headers.TryAddWithoutValidation("sn", "");
                     req.Headers.TryAddWithoutValidation("client-id", r.ClientId);

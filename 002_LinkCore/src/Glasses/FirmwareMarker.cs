@@ -93,7 +93,7 @@ public sealed record FirmwareMarker(
             return "mismatch";
         // An all-zero display version counts as a display failure even when no target display
         // version was given.
-        if (dp == "000_000000" || targetDp is not null && dp != targetDp)
+        if (dp == FirmwarePackage.BrokenDpVersion || targetDp is not null && dp != targetDp)
             return "display";
         return "ok";
     }

@@ -31,8 +31,8 @@ public static class FirmwareUpdates
         // For 1.3.3_1125, rest is 3.3_1125 and its head 3.3 holds a dot, so 3.3_1125 is returned.
         // For 1.3_5 the head 3 has no dot, so 1.3_5 is returned unchanged.
         var rest = v[(dot + 1)..];
-        var dash = rest.IndexOf('_');
-        var head = dash < 0 ? rest : rest.Substring(0, dash);
+        var underscore = rest.IndexOf('_');
+        var head = underscore < 0 ? rest : rest.Substring(0, underscore);
         if (!head.Contains('.')) return v;
         return rest;
     }
@@ -83,7 +83,7 @@ public static class FirmwareUpdates
         return numbers.Length >= 2 && numbers[1] == "1";
     }
 
-    internal static (string[] Parts, string Date) Pieces(string v)
+    internal static (string[] Parts, string Suffix) Pieces(string v)
     {
         v = v.Trim();
         var underscore = v.IndexOf('_');

@@ -83,10 +83,10 @@ public static class GlassesCatalog
     public static string FormatRevision(int revision)
     {
         // Example: 0x0102 gives "1.02"; 0x01A0 is not BCD and gives "0x01A0".
-        int q = (revision >> 8) & 0xFF, p = revision & 0xFF;
-        bool bcd = (q >> 4) < 10 && (q & 0xF) < 10 && (p >> 4) < 10 && (p & 0xF) < 10;
+        int major = (revision >> 8) & 0xFF, minor = revision & 0xFF;
+        bool bcd = (major >> 4) < 10 && (major & 0xF) < 10 && (minor >> 4) < 10 && (minor & 0xF) < 10;
         // The major byte is printed without padding, the minor byte with two digits.
-        return bcd ? $"{q:X}.{p:X2}" : $"0x{revision:X4}";
+        return bcd ? $"{major:X}.{minor:X2}" : $"0x{revision:X4}";
     }
 
     /// <summary>The REV_xxxx field of a hardware id.</summary>

@@ -25,13 +25,13 @@ public sealed record OpenXrManifest(string Path, string? Name, string? LibraryPa
             // "bin\rt.dll" beside a manifest in C:\xr becomes C:\xr\bin\rt.dll.
             if (lib != null && !System.IO.Path.IsPathRooted(lib))
                 lib = System.IO.Path.GetFullPath(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(path) ?? "", lib));
-            DorviviaManifestInfo? v = null;
+            DorviviaManifestInfo? dorvivia = null;
             // A "dorvivia" value that is not an object is ignored, leaving Dorvivia null.
-            if (rt.TryGetProperty("dorvivia", out var vj) && vj.ValueKind == System.Text.Json.JsonValueKind.Object)
-                v = new DorviviaManifestInfo(
-                    vj.TryGetProperty("version", out var ver) ? ver.GetString() : null,
-                    vj.TryGetProperty("channel", out var ch) ? ch.GetString() : null);
-            return new OpenXrManifest(path, name, lib, v);
+            if (rt.TryGetProperty("dorvivia", out var dorviviaJson) && dorviviaJson.ValueKind == System.Text.Json.JsonValueKind.Object)
+                dorvivia = new DorviviaManifestInfo(
+                    dorviviaJson.TryGetProperty("version", out var ver) ? ver.GetString() : null,
+                    dorviviaJson.TryGetProperty("channel", out var ch) ? ch.GetString() : null);
+            return new OpenXrManifest(path, name, lib, dorvivia);
         }
         catch { return null; }
     }

@@ -59,7 +59,7 @@ public sealed class RuntimeConnection
             Paused = paused;
             if (paused)
             {
-                _lent = new System.Threading.Mutex(initiallyOwned: false, @"Local\dorvivia-glasses-lent");
+                _lent = new System.Threading.Mutex(initiallyOwned: false, RuntimeInfo.GlassesLentMutexName);
             }
             else
             {

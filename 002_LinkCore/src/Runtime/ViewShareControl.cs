@@ -6,7 +6,7 @@ using System.Runtime.Versioning;
 namespace Link.Core.Runtime;
 
 /// <summary>Public ViewShare status projected by the native capability. The control
-/// section is the only SDK-PLATFORM integration surface; the helper process never
+/// section is the only integration surface; the helper process never
 /// becomes a network/control-socket server.</summary>
 [SupportedOSPlatform("windows")]
 public sealed class ViewShareControl : IDisposable
@@ -24,12 +24,12 @@ public sealed class ViewShareControl : IDisposable
     public ViewShareControl(string sectionName = SectionName) => _name = sectionName;
 
     /// <summary>True once the Unity-created control section has been opened and validated.
-    /// Until then, nothing is published and the pre-release path remains byte-identical.</summary>
+    /// Until then, nothing is published.</summary>
     public bool Available => _view is not null || TryOpen();
 
-    /// <summary>One authenticated status observation. When the section is not yet
+    /// <summary>One status reading. When the section is not yet
     /// available (viewer not installed, or the Unity lifecycle provider not run), returns
-    /// <c>null</c> — a capability gap distinct from every native observation state.</summary>
+    /// <c>null</c>, distinct from every state the native side reports.</summary>
     public ViewShareStatus? Poll(bool allow)
     {
         if (!Available) return null;

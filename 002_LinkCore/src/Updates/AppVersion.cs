@@ -20,10 +20,10 @@ public static class AppVersion
         // A leading "v" is accepted, so "v1.2.3" parses like "1.2.3"; repeated v's are all
         // trimmed.
         var core = text.Trim().TrimStart('v', 'V');
-        var build = core.IndexOfAny(['-', '+']);
+        var suffix = core.IndexOfAny(['-', '+']);
         // Pre-release and build suffixes are cut off, so "1.2.3-beta" equals "1.2.3" when
         // compared.
-        if (build >= 0) core = core[..build];
+        if (suffix >= 0) core = core[..suffix];
         var parts = core.Split('.');
         // A fourth segment is allowed but never validated; "1.2.3.x" still parses.
         if (parts.Length is < 3 or > 4) return false;

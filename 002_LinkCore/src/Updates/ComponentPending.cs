@@ -49,7 +49,7 @@ public sealed record ComponentPending(
 
     /// <summary>False with a user-facing reason while the installed version is absent
     /// (null) or older than Version; true once it has reached Version.</summary>
-    public (bool Keep, string? Error) Evaluate(string? installedVersion)
+    public (bool Retired, string? Error) Evaluate(string? installedVersion)
         => installedVersion == null || LiquidComponent.Compare(Component, installedVersion, Version) < 0
             ? (false, UpdatePending.UserReason(LogPath))
             : (true, null);

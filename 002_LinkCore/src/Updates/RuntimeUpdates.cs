@@ -53,10 +53,10 @@ public static class RuntimeUpdates
         {
             // The remainder after the fixed prefix is the version, e.g.
             // "DorviviaLiquid-Runtime-1.2.3-4" gives "1.2.3-4".
-            var name = Path.GetFileNameWithoutExtension(path)["DorviviaLiquid-Runtime-".Length..];
+            var version = Path.GetFileNameWithoutExtension(path)["DorviviaLiquid-Runtime-".Length..];
             // Equal versions are removed too; an unparseable name is removed because it could
             // never be chosen.
-            if (!RuntimeVersion.IsValid(name) || RuntimeVersion.Compare(name, installed) <= 0)
+            if (!RuntimeVersion.IsValid(version) || RuntimeVersion.Compare(version, installed) <= 0)
             {
                 try
                 {
@@ -77,9 +77,9 @@ public static class RuntimeUpdates
         try
         {
             if (!Directory.Exists(Dir)) return;
-            // Newest by write time first, so Skip(3) leaves the three most recent logs.
+            // Newest by write time first, so Skip(UpdateLogs.Keep) leaves the three most recent logs.
             foreach (var file in new DirectoryInfo(Dir).GetFiles("install-*.log")
-                .OrderByDescending(f => f.LastWriteTimeUtc).Skip(3))
+                .OrderByDescending(f => f.LastWriteTimeUtc).Skip(UpdateLogs.Keep))
             {
                 try { file.Delete(); } catch { }
             }

@@ -16,7 +16,7 @@ public sealed record UpdateManifest(
     public const string Schema = "dorvivia-liquid-component/1";
 
     /// <summary>Компонент, установку которого описывает манифест.</summary>
-    public string Component { get; init; } = "app";
+    public string Component { get; init; } = LiquidComponent.App;
 
     /// <summary>Адрес, по которому этот манифест взяли.</summary>
     public Uri? Source { get; init; }
